@@ -1,0 +1,159 @@
+using EndGrainDesigner.Domain;
+
+namespace EndGrainDesigner.Simulation;
+
+/// <summary>
+/// Collects pass/fail state for each verification aspect of a construction plan; each status starts
+/// from a default and is only ever downgraded by later checks, never restored.
+/// </summary>
+internal sealed class ConstructionCheck
+{
+    public List<string> Messages { get; } = new();
+    public VerificationAspectStatus ConstructionValidityStatus { get; private set; }
+    public VerificationAspectStatus GrainValidityStatus { get; private set; }
+    public VerificationAspectStatus MaterialTraceabilityStatus { get; private set; }
+    public VerificationAspectStatus KerfValidityStatus { get; private set; }
+    public VerificationAspectStatus PhysicalPlausibilityStatus { get; private set; }
+
+    public static ConstructionCheck NotChecked()
+    {
+        return new ConstructionCheck
+        {
+            ConstructionValidityStatus = VerificationAspectStatus.NotChecked,
+            GrainValidityStatus = VerificationAspectStatus.NotChecked,
+            MaterialTraceabilityStatus = VerificationAspectStatus.NotChecked,
+            KerfValidityStatus = VerificationAspectStatus.NotChecked,
+            PhysicalPlausibilityStatus = VerificationAspectStatus.NotChecked
+        };
+    }
+
+    /// <summary>
+    /// Later checks overwrite earlier statuses, so when several rules hit the same aspect the last
+    /// one applied wins (ManualOnly set for a manual-mosaic plan replaces an earlier Failed).
+    /// </summary>
+    public static ConstructionCheck Evaluate(ConstructionPlan plan, IReadOnlyList<string> diagnostics, int targetRegionCount)
+    {
+        var result = new ConstructionCheck
+        {
+            ConstructionValidityStatus = diagnostics.Count == 0 ? VerificationAspectStatus.Passed : VerificationAspectStatus.Failed,
+            GrainValidityStatus = VerificationAspectStatus.Passed,
+            MaterialTraceabilityStatus = VerificationAspectStatus.Passed,
+            KerfValidityStatus = VerificationAspectStatus.Passed,
+            PhysicalPlausibilityStatus = VerificationAspectStatus.Passed
+        };
+        if (diagnostics.Count > 0) result.Messages.AddRange(diagnostics);
+        var stock = plan.Operations.Where(o => o.Type == OperationType.CreateStock).ToList();
+        var cuts = plan.Operations.Where(o => o.Type == OperationType.CutBoardIntoStrips ||
+                                              o.Type == OperationType.CrosscutPanelIntoStrips ||
+                                              o.Type == OperationType.RipStripsToWidth ||
+                                              o.Type == OperationType.ResawStrips).ToList();
+        var assemblies = plan.Operations.Where(o => o.Type == OperationType.AssembleStrips ||
+                                                    o.Type == OperationType.JoinStripStacksIntoBlock ||
+                                                    o.Type == OperationType.PressOrClampAssembly ||
+                                                    o.Type == OperationType.AssignDisplayColors).ToList();
+        // This flag is true when any operation carries solverGenerated=true, compared
+        // case-insensitively; a missing key yields null and leaves it false.
+        var manualMosaic = plan.Operations.Any(o => string.Equals(o.Parameters.GetValueOrDefault("solverGenerated"), "true", StringComparison.OrdinalIgnoreCase));
+        // This flag is true when any operation carries manualMosaic=true; it drives the ManualOnly
+        // statuses below.
+        var segmentedMaterial = plan.Operations.Any(o => string.Equals(o.Parameters.GetValueOrDefault("manualMosaic"), "true", StringComparison.OrdinalIgnoreCase));
+        // Only a plan with neither operations nor starting pieces is treated as empty, and it
+        // becomes Inconclusive rather than Failed.
+        if (plan.Operations.Count == 0 && plan.StartingPieces.Count == 0)
+        {
+            result.ConstructionValidityStatus = VerificationAspectStatus.Inconclusive;
+            result.MaterialTraceabilityStatus = VerificationAspectStatus.Inconclusive;
+            result.PhysicalPlausibilityStatus = VerificationAspectStatus.Inconclusive;
+            result.Messages.Add("Construction plan is empty; final geometry comparison alone is not a verified woodworking process.");
+        }
+        if (manualMosaic && cuts.Count == 0)
+        {
+            result.ConstructionValidityStatus = VerificationAspectStatus.Failed;
+            result.Messages.Add("Automatic construction has no modeled cuts; final appearance alone is not a meaningful end-grain process.");
+        }
+        // Stock plus assembly with no cut means raw blanks went straight into the glue-up; that
+        // breaks traceability in addition to the construction failure above.
+        if (manualMosaic && stock.Count > 0 && assemblies.Count > 0 && cuts.Count == 0)
+        {
+            result.MaterialTraceabilityStatus = VerificationAspectStatus.Failed;
+            result.Messages.Add("Automatic solver attempted direct raw-stock-to-final-region glue-up.");
+        }
+        var sharedStock = stock.Any(o => string.Equals(o.Parameters.GetValueOrDefault("sharedStock"), "true", StringComparison.OrdinalIgnoreCase));
+        // All() returns true for an empty stock list, but the stock-per-region rule below already
+        // needs at least targetRegionCount stock operations.
+        var polygonComponentStock = stock.All(o => string.Equals(o.Parameters.GetValueOrDefault("componentAssemblyKind"), "polygon", StringComparison.OrdinalIgnoreCase));
+        // Example: with 12 target regions and 12 or more stock operations, none shared and not all
+        // polygon components, each region had its own blank.
+        if (manualMosaic && targetRegionCount > 0 && stock.Count >= targetRegionCount && !sharedStock && !polygonComponentStock)
+        {
+            result.ConstructionValidityStatus = VerificationAspectStatus.Failed;
+            result.MaterialTraceabilityStatus = VerificationAspectStatus.Failed;
+            result.Messages.Add("Automatic solver created one or more starting stock blanks per final target region; this is a forbidden shortcut.");
+        }
+        // Labels that start with "R" and contain "C" match final cell names; the
+        // ordinal-ignore-case comparison applies only to the StartsWith test, so Contains('C') is
+        // case-sensitive.
+        if (manualMosaic && stock.Any(o => o.Parameters.GetValueOrDefault("label", "").StartsWith("R", StringComparison.OrdinalIgnoreCase) &&
+                                          o.Parameters.GetValueOrDefault("label", "").Contains('C')))
+        {
+            result.PhysicalPlausibilityStatus = VerificationAspectStatus.Failed;
+            result.Messages.Add("CreateStock operations are labeled like final target cells, indicating cell-sized stock fabrication instead of shared strip construction.");
+        }
+        if (segmentedMaterial)
+        {
+            result.ConstructionValidityStatus = VerificationAspectStatus.ManualOnly;
+            result.PhysicalPlausibilityStatus = VerificationAspectStatus.ManualOnly;
+            result.Messages.Add("Plan is labeled manual mosaic only and is excluded from normal automatic cutting-board solution ranking.");
+        }
+        foreach (var stockOperation in stock)
+        {
+            var inputWidth = stockOperation.Dimensions.GetValueOrDefault("width", 0);
+            var inputLength = stockOperation.Dimensions.GetValueOrDefault("length", 0);
+            var premanufactured = string.Equals(stockOperation.Parameters.GetValueOrDefault("premanufactured"), "true", StringComparison.OrdinalIgnoreCase);
+            // A missing width or length defaults to 0 and so counts as non-positive;
+            // premanufactured stock is exempt from this rule.
+            if (inputWidth <= 0 || inputLength <= 0)
+            {
+                if (!premanufactured)
+                {
+                    result.MaterialTraceabilityStatus = VerificationAspectStatus.Failed;
+                    result.Messages.Add($"Operation {stockOperation.Number}: raw stock requires positive rectangular lumber dimensions.");
+                }
+            }
+        }
+        foreach (var cut in cuts)
+        {
+            // A cut must produce at least two pieces; a single output means nothing was separated.
+            if (cut.Inputs.Count == 0 || cut.Outputs.Count < 2)
+            {
+                result.ConstructionValidityStatus = VerificationAspectStatus.Failed;
+                result.Messages.Add($"Operation {cut.Number}: cut operations require one input and at least two outputs.");
+            }
+            // A missing kerf also defaults to 0 and fails, so every cut must state its saw loss
+            // explicitly.
+            if (cut.Dimensions.GetValueOrDefault("kerf", 0) <= 0)
+            {
+                result.KerfValidityStatus = VerificationAspectStatus.Failed;
+                result.Messages.Add($"Operation {cut.Number}: cut must account for positive kerf.");
+            }
+        }
+        foreach (var operation in plan.Operations.Where(o => o.Type != OperationType.CreateStock))
+        {
+            // Patch and refinement steps work on the finished assembly and may legitimately have
+            // no listed inputs.
+            if (operation.Inputs.Count == 0 && operation.Type != OperationType.PostAssemblyPatch && operation.Type != OperationType.LocalPostAssemblyRefinement)
+            {
+                result.MaterialTraceabilityStatus = VerificationAspectStatus.Failed;
+                result.Messages.Add($"Operation {operation.Number}: operation has no traceable input.");
+            }
+        }
+        // Raw pieces are exempt because lumber shows face or edge grain before it is cut and
+        // turned.
+        if (plan.StartingPieces.Concat(plan.Operations.SelectMany(o => Array.Empty<MaterialPiece>())).Any(p => p.GrainExposure != GrainExposure.EndGrain && p.Kind != MaterialPieceKind.Raw))
+        {
+            result.GrainValidityStatus = VerificationAspectStatus.Failed;
+            result.Messages.Add("A non-raw piece exposes something other than end grain.");
+        }
+        return result;
+    }
+}

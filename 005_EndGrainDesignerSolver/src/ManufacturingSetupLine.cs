@@ -1,0 +1,10 @@
+namespace EndGrainDesigner.Solver;
+
+using EndGrainDesigner.Domain;
+using EndGrainDesigner.Simulation;
+
+/// <summary>同一セットアップの部材グループ。</summary>
+internal sealed record ManufacturingSetupLine(
+    ManufacturingPartDefinition Definition,
+    ManufacturingCutInfo Cut,
+    int Quantity);
