@@ -258,10 +258,10 @@ public sealed class RegionAncestry
     public string AppliedTransform { get; set; } = string.Empty;
 }
 
-public sealed class StockLot
+public sealed class StockInventoryItem
 {
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
-    public string Name { get; set; } = "Inventory lot";
+    public string DisplayName { get; set; } = "Inventory lot";
     public string SpeciesId { get; set; } = "red-oak";
     public double Width { get; set; } = 2;
     public double Thickness { get; set; } = 1;
@@ -269,6 +269,9 @@ public sealed class StockLot
     public int Quantity { get; set; } = 1;
     public StockSurfaceState SurfaceState { get; set; } = StockSurfaceState.Surfaced;
     public string WorkingNotes { get; set; } = string.Empty;
+    public double GrainAngleDegrees { get; set; }
+    public double Cost { get; set; }
+    public bool ReusableRemnant { get; set; } = true;
 }
 
 public sealed class BoardPlacement
@@ -334,4 +337,226 @@ public sealed class RepeatBlockInstanceOverride
     public bool? FlipHorizontal { get; set; }
     public bool? FlipVertical { get; set; }
     public string? SpeciesOverride { get; set; }
+}
+
+/// <summary>
+/// The whole document: board, species library, target design, repeat block, stock inventory and
+/// the plans and candidates produced for it. It is saved and undone as one JSON graph.
+/// </summary>
+public sealed class EndGrainProject
+{
+    public string ProjectName { get; set; } = string.Empty;
+    public string Notes { get; set; } = string.Empty;
+    public BoardSettings Board { get; set; } = new();
+    public List<WoodSpecies> SpeciesLibrary { get; set; } = WoodSpecies.DefaultLibrary();
+    public List<DesignRegion> TargetDesign { get; set; } = new();
+    public RepeatBlockDesign? RepeatBlock { get; set; }
+    public List<StockInventoryItem> StockInventory { get; set; } = new();
+    public ManufacturingPlannerSettings ManufacturingPlanner { get; set; } = new();
+    public SolverSettings SolverSettings { get; set; } = new();
+    public List<ConstructionPlan> ConstructionPlans { get; set; } = new();
+    public List<CandidateSolution> CandidateSolutions { get; set; } = new();
+    public Dictionary<string, string> ViewPreferences { get; set; } = new();
+    public int NextRegionNumber { get; set; } = 1;
+}
+
+public sealed class BoardSettings
+{
+    public MeasurementUnit Unit { get; set; } = MeasurementUnit.Inches;
+    public double FinishedWidth { get; set; } = 12;
+    public double FinishedLength { get; set; } = 16;
+    public double FinishedThickness { get; set; } = 1.5;
+    public double PreferredStockThickness { get; set; } = 1.75;
+    public double SawKerf { get; set; } = 0.125;
+    public double FlatteningAllowance { get; set; } = 0.125;
+    public double SandingAllowance { get; set; } = 0.0625;
+    public double MinimumPracticalStripWidth { get; set; } = 0.5;
+    public double GeometryTolerance { get; set; } = 0.001;
+}
+
+public sealed class WoodSpecies
+{
+    public string Id { get; set; } = string.Empty;
+    public string DisplayName { get; set; } = string.Empty;
+    public string DisplayColor { get; set; } = "#cccccc";
+    public double CostPerBoardFoot { get; set; }
+    public bool IsActive { get; set; } = true;
+
+    public static List<WoodSpecies> DefaultLibrary() =>
+    [
+        new() { Id = "maple", DisplayName = "Maple", DisplayColor = "#e8d6ad" },
+        new() { Id = "walnut", DisplayName = "Walnut", DisplayColor = "#5a3d2b" },
+        new() { Id = "cherry", DisplayName = "Cherry", DisplayColor = "#a8553a" },
+        new() { Id = "red-oak", DisplayName = "Red Oak", DisplayColor = "#c9936b" }
+    ];
+}
+
+public sealed class ManufacturingPlannerSettings
+{
+    public ManufacturingPlannerMode Mode { get; set; } = ManufacturingPlannerMode.EstimateRequiredStock;
+    public double AssumedWidth { get; set; } = 2;
+    public double AssumedThickness { get; set; } = 1;
+    public double AssumedLength { get; set; } = 48;
+}
+
+public sealed class SolverSettings
+{
+    public int MaximumStoredCandidates { get; set; } = 10;
+}
+
+public sealed class PlanningRules
+{
+}
+
+public sealed class CandidateSolution
+{
+    public string StrategyName { get; set; } = string.Empty;
+    public ConstructionPlan Plan { get; set; } = new();
+    public VerificationResult Verification { get; set; } = new();
+    public int CutCount { get; set; }
+    public int GlueUpCount { get; set; }
+    public int StageCount { get; set; }
+    public double EstimatedWaste { get; set; }
+    public double NarrowestPiece { get; set; }
+    public double MostDifficultAngle { get; set; }
+    public int UniqueSetups { get; set; }
+    public double Complexity { get; set; }
+}
+
+public sealed class ConstructionPlan
+{
+    public string Name { get; set; } = string.Empty;
+    public string Notes { get; set; } = string.Empty;
+    public List<MaterialPiece> StartingPieces { get; set; } = new();
+    public List<OperationRecord> Operations { get; set; } = new();
+    public VerificationStatus VerificationStatus { get; set; } = VerificationStatus.NotYetVerified;
+    public List<string> VerificationMessages { get; set; } = new();
+}
+
+/// <summary>
+/// One numbered step of a construction plan. Inputs and Outputs name pieces by id; Dimensions hold
+/// numbers such as "width", "at" and "kerf", Parameters hold texts such as "species".
+/// </summary>
+public sealed class OperationRecord
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public int Number { get; set; }
+    public OperationType Type { get; set; }
+    public string Description { get; set; } = string.Empty;
+    public List<string> Inputs { get; set; } = new();
+    public List<string> Outputs { get; set; } = new();
+    public Dictionary<string, double> Dimensions { get; set; } = new();
+    public Dictionary<string, string> Parameters { get; set; } = new();
+    public List<CutOperation> Cuts { get; set; } = new();
+    public List<string> ConsumedPieces { get; set; } = new();
+    public List<string> GeneratedComponents { get; set; } = new();
+    public List<string> GeneratedWaste { get; set; } = new();
+    public double WasteArea { get; set; }
+}
+
+public sealed class CutOperation
+{
+    public int Order { get; set; }
+    public string Line { get; set; } = string.Empty;
+    public string Direction { get; set; } = string.Empty;
+    public double Kerf { get; set; }
+    public Polygon2D RetainedPolygon { get; set; } = Polygon2D.EmptyDefault();
+    public List<Polygon2D> WastePolygons { get; set; } = new();
+}
+
+/// <summary>
+/// A piece of wood as the forward simulator tracks it, with the design regions it carries.
+/// </summary>
+public sealed class MaterialPiece
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string Label { get; set; } = string.Empty;
+    public string SpeciesId { get; set; } = string.Empty;
+    public PieceKind Kind { get; set; } = PieceKind.RawStock;
+    public double Width { get; set; }
+    public double Length { get; set; }
+    public double Thickness { get; set; }
+    public GrainExposure GrainExposure { get; set; } = GrainExposure.FaceGrain;
+    public string LongGrainDirection { get; set; } = "along-length";
+    public string? ParentAssemblyId { get; set; }
+    public string SourceOperationId { get; set; } = string.Empty;
+    public string SourcePieceId { get; set; } = string.Empty;
+    public List<DesignRegion> Regions { get; set; } = new();
+    public List<string> TransformationHistory { get; set; } = new();
+}
+
+public sealed class VerificationResult
+{
+    public VerificationStatus Status { get; set; } = VerificationStatus.NotYetVerified;
+    public VerificationStatus GeometryMatchStatus { get; set; } = VerificationStatus.NotYetVerified;
+    public double GeometricMismatch { get; set; }
+    public int SpeciesMismatchCount { get; set; }
+    public VerificationAspectStatus ConstructionValidityStatus { get; set; }
+    public VerificationAspectStatus GrainValidityStatus { get; set; }
+    public VerificationAspectStatus MaterialTraceabilityStatus { get; set; }
+    public VerificationAspectStatus KerfValidityStatus { get; set; }
+    public VerificationAspectStatus PhysicalPlausibilityStatus { get; set; }
+    public List<string> Messages { get; set; } = new();
+}
+
+public sealed class ValidationIssue
+{
+    public string Severity { get; set; } = "Error";
+    public string? RegionId { get; set; }
+    public string Message { get; set; } = string.Empty;
+}
+
+public sealed record RegionTopology(RegionTopologyKind Kind, double IntersectionArea);
+
+/// <summary>
+/// A base block and how it repeats: counts, gap, stagger and arrangement rule. Master regions are
+/// stored relative to the block's top-left corner.
+/// </summary>
+public sealed class RepeatBlockDesign
+{
+    public string SourceType { get; set; } = string.Empty;
+    public List<DesignRegion> MasterRegions { get; set; } = new();
+    public double MasterBlockWidth { get; set; }
+    public double MasterBlockHeight { get; set; }
+    public int RepeatCountX { get; set; } = 1;
+    public int RepeatCountY { get; set; } = 1;
+    public double GapBetweenBlocks { get; set; }
+    public RepeatRule Rule { get; set; } = RepeatRule.None;
+    public RepeatStaggerLayout StaggerLayout { get; set; } = RepeatStaggerLayout.Aligned;
+    public RepeatStaggerAmountMode StaggerAmountMode { get; set; } = RepeatStaggerAmountMode.HalfBlock;
+    public double CustomStaggerOffset { get; set; }
+    public RepeatStaggerEdgeHandling StaggerEdgeHandling { get; set; } = RepeatStaggerEdgeHandling.KeepFullStaggeredLayout;
+    public List<RepeatBlockInstanceOverride> Overrides { get; set; } = new();
+
+    /// <summary>
+    /// Half the block along the staggered axis, or the custom offset.
+    /// </summary>
+    public double EffectiveStaggerOffset => StaggerAmountMode == RepeatStaggerAmountMode.Custom
+        ? CustomStaggerOffset
+        : (StaggerLayout == RepeatStaggerLayout.StaggerColumns ? MasterBlockHeight : MasterBlockWidth) / 2;
+
+    /// <summary>
+    /// Blocks and gaps across, plus the shift of the odd rows when rows are staggered and there is
+    /// an odd row.
+    /// </summary>
+    public double OverallWidth => (RepeatCountX * MasterBlockWidth) + (Math.Max(0, RepeatCountX - 1) * GapBetweenBlocks)
+        + (StaggerLayout == RepeatStaggerLayout.StaggerRows && RepeatCountY > 1 ? EffectiveStaggerOffset : 0);
+
+    public double OverallHeight => (RepeatCountY * MasterBlockHeight) + (Math.Max(0, RepeatCountY - 1) * GapBetweenBlocks)
+        + (StaggerLayout == RepeatStaggerLayout.StaggerColumns && RepeatCountX > 1 ? EffectiveStaggerOffset : 0);
+}
+
+public sealed record RepeatBlockTransform(int RotationDegrees, bool FlipHorizontal, bool FlipVertical)
+{
+    public string Label
+    {
+        get
+        {
+            var parts = new List<string>();
+            if (FlipHorizontal) parts.Add("FlipHorizontal");
+            if (FlipVertical) parts.Add("FlipVertical");
+            if (RotationDegrees % 360 != 0) parts.Add($"Rotate{RotationDegrees}");
+            return parts.Count == 0 ? "None" : string.Join("+", parts);
+        }
+    }
 }

@@ -35,22 +35,22 @@ internal sealed class ConstructionCheck
     {
         var result = new ConstructionCheck
         {
-            ConstructionValidityStatus = diagnostics.Count == 0 ? VerificationAspectStatus.Passed : VerificationAspectStatus.Failed,
-            GrainValidityStatus = VerificationAspectStatus.Passed,
-            MaterialTraceabilityStatus = VerificationAspectStatus.Passed,
-            KerfValidityStatus = VerificationAspectStatus.Passed,
-            PhysicalPlausibilityStatus = VerificationAspectStatus.Passed
+            ConstructionValidityStatus = diagnostics.Count == 0 ? VerificationAspectStatus.Pass : VerificationAspectStatus.Fail,
+            GrainValidityStatus = VerificationAspectStatus.Pass,
+            MaterialTraceabilityStatus = VerificationAspectStatus.Pass,
+            KerfValidityStatus = VerificationAspectStatus.Pass,
+            PhysicalPlausibilityStatus = VerificationAspectStatus.Pass
         };
         if (diagnostics.Count > 0) result.Messages.AddRange(diagnostics);
         var stock = plan.Operations.Where(o => o.Type == OperationType.CreateStock).ToList();
-        var cuts = plan.Operations.Where(o => o.Type == OperationType.CutBoardIntoStrips ||
-                                              o.Type == OperationType.CrosscutPanelIntoStrips ||
-                                              o.Type == OperationType.RipStripsToWidth ||
-                                              o.Type == OperationType.ResawStrips).ToList();
-        var assemblies = plan.Operations.Where(o => o.Type == OperationType.AssembleStrips ||
-                                                    o.Type == OperationType.JoinStripStacksIntoBlock ||
-                                                    o.Type == OperationType.PressOrClampAssembly ||
-                                                    o.Type == OperationType.AssignDisplayColors).ToList();
+        var cuts = plan.Operations.Where(o => o.Type == OperationType.RipCut ||
+                                              o.Type == OperationType.Crosscut ||
+                                              o.Type == OperationType.AngleCut ||
+                                              o.Type == OperationType.BevelCut).ToList();
+        var assemblies = plan.Operations.Where(o => o.Type == OperationType.GlueStrips ||
+                                                    o.Type == OperationType.GlueSlices ||
+                                                    o.Type == OperationType.GluePieces ||
+                                                    o.Type == OperationType.CreateSubassembly).ToList();
         // This flag is true when any operation carries solverGenerated=true, compared
         // case-insensitively; a missing key yields null and leaves it false.
         var manualMosaic = plan.Operations.Any(o => string.Equals(o.Parameters.GetValueOrDefault("solverGenerated"), "true", StringComparison.OrdinalIgnoreCase));
@@ -61,21 +61,21 @@ internal sealed class ConstructionCheck
         // becomes Inconclusive rather than Failed.
         if (plan.Operations.Count == 0 && plan.StartingPieces.Count == 0)
         {
-            result.ConstructionValidityStatus = VerificationAspectStatus.Inconclusive;
-            result.MaterialTraceabilityStatus = VerificationAspectStatus.Inconclusive;
-            result.PhysicalPlausibilityStatus = VerificationAspectStatus.Inconclusive;
+            result.ConstructionValidityStatus = VerificationAspectStatus.Incomplete;
+            result.MaterialTraceabilityStatus = VerificationAspectStatus.Incomplete;
+            result.PhysicalPlausibilityStatus = VerificationAspectStatus.Incomplete;
             result.Messages.Add("Construction plan is empty; final geometry comparison alone is not a verified woodworking process.");
         }
         if (manualMosaic && cuts.Count == 0)
         {
-            result.ConstructionValidityStatus = VerificationAspectStatus.Failed;
+            result.ConstructionValidityStatus = VerificationAspectStatus.Fail;
             result.Messages.Add("Automatic construction has no modeled cuts; final appearance alone is not a meaningful end-grain process.");
         }
         // Stock plus assembly with no cut means raw blanks went straight into the glue-up; that
         // breaks traceability in addition to the construction failure above.
         if (manualMosaic && stock.Count > 0 && assemblies.Count > 0 && cuts.Count == 0)
         {
-            result.MaterialTraceabilityStatus = VerificationAspectStatus.Failed;
+            result.MaterialTraceabilityStatus = VerificationAspectStatus.Fail;
             result.Messages.Add("Automatic solver attempted direct raw-stock-to-final-region glue-up.");
         }
         var sharedStock = stock.Any(o => string.Equals(o.Parameters.GetValueOrDefault("sharedStock"), "true", StringComparison.OrdinalIgnoreCase));
@@ -86,8 +86,8 @@ internal sealed class ConstructionCheck
         // polygon components, each region had its own blank.
         if (manualMosaic && targetRegionCount > 0 && stock.Count >= targetRegionCount && !sharedStock && !polygonComponentStock)
         {
-            result.ConstructionValidityStatus = VerificationAspectStatus.Failed;
-            result.MaterialTraceabilityStatus = VerificationAspectStatus.Failed;
+            result.ConstructionValidityStatus = VerificationAspectStatus.Fail;
+            result.MaterialTraceabilityStatus = VerificationAspectStatus.Fail;
             result.Messages.Add("Automatic solver created one or more starting stock blanks per final target region; this is a forbidden shortcut.");
         }
         // Labels that start with "R" and contain "C" match final cell names; the
@@ -96,13 +96,13 @@ internal sealed class ConstructionCheck
         if (manualMosaic && stock.Any(o => o.Parameters.GetValueOrDefault("label", "").StartsWith("R", StringComparison.OrdinalIgnoreCase) &&
                                           o.Parameters.GetValueOrDefault("label", "").Contains('C')))
         {
-            result.PhysicalPlausibilityStatus = VerificationAspectStatus.Failed;
+            result.PhysicalPlausibilityStatus = VerificationAspectStatus.Fail;
             result.Messages.Add("CreateStock operations are labeled like final target cells, indicating cell-sized stock fabrication instead of shared strip construction.");
         }
         if (segmentedMaterial)
         {
-            result.ConstructionValidityStatus = VerificationAspectStatus.ManualOnly;
-            result.PhysicalPlausibilityStatus = VerificationAspectStatus.ManualOnly;
+            result.ConstructionValidityStatus = VerificationAspectStatus.ManualMosaicOnly;
+            result.PhysicalPlausibilityStatus = VerificationAspectStatus.ManualMosaicOnly;
             result.Messages.Add("Plan is labeled manual mosaic only and is excluded from normal automatic cutting-board solution ranking.");
         }
         foreach (var stockOperation in stock)
@@ -116,7 +116,7 @@ internal sealed class ConstructionCheck
             {
                 if (!premanufactured)
                 {
-                    result.MaterialTraceabilityStatus = VerificationAspectStatus.Failed;
+                    result.MaterialTraceabilityStatus = VerificationAspectStatus.Fail;
                     result.Messages.Add($"Operation {stockOperation.Number}: raw stock requires positive rectangular lumber dimensions.");
                 }
             }
@@ -126,14 +126,14 @@ internal sealed class ConstructionCheck
             // A cut must produce at least two pieces; a single output means nothing was separated.
             if (cut.Inputs.Count == 0 || cut.Outputs.Count < 2)
             {
-                result.ConstructionValidityStatus = VerificationAspectStatus.Failed;
+                result.ConstructionValidityStatus = VerificationAspectStatus.Fail;
                 result.Messages.Add($"Operation {cut.Number}: cut operations require one input and at least two outputs.");
             }
             // A missing kerf also defaults to 0 and fails, so every cut must state its saw loss
             // explicitly.
             if (cut.Dimensions.GetValueOrDefault("kerf", 0) <= 0)
             {
-                result.KerfValidityStatus = VerificationAspectStatus.Failed;
+                result.KerfValidityStatus = VerificationAspectStatus.Fail;
                 result.Messages.Add($"Operation {cut.Number}: cut must account for positive kerf.");
             }
         }
@@ -141,17 +141,17 @@ internal sealed class ConstructionCheck
         {
             // Patch and refinement steps work on the finished assembly and may legitimately have
             // no listed inputs.
-            if (operation.Inputs.Count == 0 && operation.Type != OperationType.PostAssemblyPatch && operation.Type != OperationType.LocalPostAssemblyRefinement)
+            if (operation.Inputs.Count == 0 && operation.Type != OperationType.SandTrim && operation.Type != OperationType.JointTrim)
             {
-                result.MaterialTraceabilityStatus = VerificationAspectStatus.Failed;
+                result.MaterialTraceabilityStatus = VerificationAspectStatus.Fail;
                 result.Messages.Add($"Operation {operation.Number}: operation has no traceable input.");
             }
         }
         // Raw pieces are exempt because lumber shows face or edge grain before it is cut and
         // turned.
-        if (plan.StartingPieces.Concat(plan.Operations.SelectMany(o => Array.Empty<MaterialPiece>())).Any(p => p.GrainExposure != GrainExposure.EndGrain && p.Kind != MaterialPieceKind.Raw))
+        if (plan.StartingPieces.Concat(plan.Operations.SelectMany(o => Array.Empty<MaterialPiece>())).Any(p => p.GrainExposure != GrainExposure.EndGrain && p.Kind != PieceKind.RawStock))
         {
-            result.GrainValidityStatus = VerificationAspectStatus.Failed;
+            result.GrainValidityStatus = VerificationAspectStatus.Fail;
             result.Messages.Add("A non-raw piece exposes something other than end grain.");
         }
         return result;

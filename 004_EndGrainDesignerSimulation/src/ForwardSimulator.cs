@@ -38,7 +38,7 @@ public sealed class ForwardSimulator
     {
         switch (op.Type)
         {
-            case OperationType.BeginWithSolidStock:
+            case OperationType.CreateStock:
             {
                 var species = op.Parameters.GetValueOrDefault("species", "maple"); var output = op.Outputs.FirstOrDefault() ?? op.Id + "-piece"; var w = op.Dimensions.GetValueOrDefault("width", 1.0); var l = op.Dimensions.GetValueOrDefault("length", 1.0); var x = op.Dimensions.GetValueOrDefault("x", 0.0); var y = op.Dimensions.GetValueOrDefault("y", 0.0);
                 pieces[output] = new MaterialPiece { Id = output, Label = op.Parameters.GetValueOrDefault("label", output), SpeciesId = species, Width = w, Length = l, Thickness = op.Dimensions.GetValueOrDefault("thickness", 1.5), Kind = PieceKind.RawStock, SourceOperationId = op.Id, Regions = [new DesignRegion { SpeciesId = species, Polygon = Polygon2D.Rectangle(x, y, w, l), Label = op.Parameters.GetValueOrDefault("label", output) }] };
@@ -48,16 +48,16 @@ public sealed class ForwardSimulator
             // Each region rotates about its own centroid, so a multi-region piece does not turn as
             // one rigid body.
             case OperationType.Rotate: TransformInput(op, pieces, r => r.Polygon.Transform(Transform2D.Rotation(op.Dimensions.GetValueOrDefault("angle", 90.0), r.Polygon.Centroid())), "rotate"); break;
-            case OperationType.FlipHorizontal:
+            case OperationType.Flip:
             // Both flip types mirror in X about each region's centroid, so FlipVertical behaves
             // the same as FlipHorizontal.
-            case OperationType.FlipVertical: TransformInput(op, pieces, r => r.Polygon.Transform(Transform2D.MirrorX(r.Polygon.Centroid().X)), "flip"); break;
-            case OperationType.Crosscut: case OperationType.Rip: case OperationType.AngleCut: Cut(op, pieces, result); break;
-            case OperationType.Glue: case OperationType.GlueUp:
-            case OperationType.LaminateMultiplePlanes: Glue(op, pieces, tolerance); break;
+            case OperationType.Mirror: TransformInput(op, pieces, r => r.Polygon.Transform(Transform2D.MirrorX(r.Polygon.Centroid().X)), "flip"); break;
+            case OperationType.Crosscut: case OperationType.RipCut: case OperationType.AngleCut: Cut(op, pieces, result); break;
+            case OperationType.GluePieces: case OperationType.GlueSlices:
+            case OperationType.CreateSubassembly: Glue(op, pieces, tolerance); break;
             case OperationType.GlueStrips: GlueStrips(op, pieces, tolerance); break;
-            case OperationType.RearrangeComponents: Rearrange(op, pieces); break;
-            case OperationType.Discard: case OperationType.FlattenWithPlanerLosingMaterial: case OperationType.ResawWithLossOfMaterial:
+            case OperationType.Rearrange: Rearrange(op, pieces); break;
+            case OperationType.SandTrim: case OperationType.Flatten: case OperationType.Resaw:
                 // Loss is taken from the thickness, floored at zero. The same loss value is also
                 // added to the waste area once per operation, not once per input.
                 foreach (var id in op.Inputs.Where(pieces.ContainsKey).ToList()) { var piece = pieces[id]; piece.Thickness = Math.Max(0, piece.Thickness - op.Dimensions.GetValueOrDefault("loss")); if (op.Outputs.Count > 0 && !string.Equals(op.Outputs[0], id, StringComparison.OrdinalIgnoreCase)) { pieces.Remove(id); piece.Id = op.Outputs[0]; pieces[piece.Id] = piece; } }
@@ -91,7 +91,7 @@ public sealed class ForwardSimulator
             var species = op.Parameters.GetValueOrDefault("species", input.SpeciesId);
             op.ConsumedPieces = [input.Id]; op.GeneratedComponents = [retainedId]; op.GeneratedWaste = [wasteId];
             if (op.Cuts.Count == 0) op.Cuts = BuildCutSequence(stock, retained, op.Dimensions.GetValueOrDefault("kerf", 0));
-            pieces[retainedId] = new MaterialPiece { Id = retainedId, Label = retainedId, SpeciesId = species, Thickness = input.Thickness, Width = retained.Bounds().Width, Length = retained.Bounds().Height, Kind = PieceKind.FinishedComponent, GrainExposure = input.GrainExposure, SourceOperationId = op.Id, SourcePieceId = input.Id, Regions = [new DesignRegion { SpeciesId = species, Label = op.Parameters.GetValueOrDefault("label", retainedId), Polygon = retained, Ancestry = new RegionAncestry { SourcePieceId = input.Id, SourceRegionId = retainedId, Operations = input.TransformationHistory.Concat(new[] { "angle-cut" }).ToList() } }], TransformationHistory = input.TransformationHistory.Concat(new[] { "angle-cut" }).ToList() };
+            pieces[retainedId] = new MaterialPiece { Id = retainedId, Label = retainedId, SpeciesId = species, Thickness = input.Thickness, Width = retained.Bounds().Width, Length = retained.Bounds().Height, Kind = PieceKind.Block, GrainExposure = input.GrainExposure, SourceOperationId = op.Id, SourcePieceId = input.Id, Regions = [new DesignRegion { SpeciesId = species, Label = op.Parameters.GetValueOrDefault("label", retainedId), Polygon = retained, Ancestry = new RegionAncestry { SourcePieceId = input.Id, SourceRegionId = retainedId, Operations = input.TransformationHistory.Concat(new[] { "angle-cut" }).ToList() } }], TransformationHistory = input.TransformationHistory.Concat(new[] { "angle-cut" }).ToList() };
             pieces[wasteId] = new MaterialPiece { Id = wasteId, Label = wasteId, SpeciesId = input.SpeciesId, Kind = PieceKind.Waste, Thickness = input.Thickness, Width = input.Width, Length = input.Length, SourceOperationId = op.Id, SourcePieceId = input.Id, Regions = wasteRegions, TransformationHistory = input.TransformationHistory.Concat(new[] { "angle-cut-waste" }).ToList() };
             // Waste area here is the input's total region area minus the retained polygon, floored
             // at zero. An angle cut never adds kerf.
@@ -101,13 +101,13 @@ public sealed class ForwardSimulator
         // the origin. It defaults to half the width for a rip and half the height for a crosscut.
         // The kerf is centred on "at", so each side loses kerf/2. Example: height 10, kerf 0.125,
         // at 5 gives a first slice 4.9375 long and a second starting at 5.0625.
-        var bounds = BoundsOf(input.Regions); var kerf = op.Dimensions.GetValueOrDefault("kerf"); var at = op.Dimensions.GetValueOrDefault("at", op.Type == OperationType.Rip ? bounds.Width / 2 : bounds.Height / 2);
+        var bounds = BoundsOf(input.Regions); var kerf = op.Dimensions.GetValueOrDefault("kerf"); var at = op.Dimensions.GetValueOrDefault("at", op.Type == OperationType.RipCut ? bounds.Width / 2 : bounds.Height / 2);
         var first = op.Outputs.ElementAtOrDefault(0) ?? Guid.NewGuid().ToString("n"); var second = op.Outputs.ElementAtOrDefault(1) ?? Guid.NewGuid().ToString("n");
         op.ConsumedPieces = [input.Id]; op.GeneratedComponents = [first]; op.GeneratedWaste = op.Parameters.GetValueOrDefault("discardSecond", "false") == "true" ? [second] : [];
         // The recorded cut is descriptive only. The retained and waste rectangles here mirror the
         // split below, and the second output is not included in RetainedPolygon.
-        op.Cuts = [new CutOperation { Order = 1, Line = op.Type == OperationType.Rip ? $"x={bounds.X + at:0.###}" : $"y={bounds.Y + at:0.###}", Direction = op.Type == OperationType.Rip ? "Rip" : "Crosscut", Kerf = kerf, RetainedPolygon = op.Type == OperationType.Rip ? Polygon2D.Rectangle(bounds.X, bounds.Y, Math.Max(0, at - kerf / 2), bounds.Height) : Polygon2D.Rectangle(bounds.X, bounds.Y, bounds.Width, Math.Max(0, at - kerf / 2)), WastePolygons = [op.Type == OperationType.Rip ? Polygon2D.Rectangle(bounds.X + at - kerf / 2, bounds.Y, kerf, bounds.Height) : Polygon2D.Rectangle(bounds.X, bounds.Y + at - kerf / 2, bounds.Width, kerf)] }];
-        if (op.Type == OperationType.Rip)
+        op.Cuts = [new CutOperation { Order = 1, Line = op.Type == OperationType.RipCut ? $"x={bounds.X + at:0.###}" : $"y={bounds.Y + at:0.###}", Direction = op.Type == OperationType.RipCut ? "Rip" : "Crosscut", Kerf = kerf, RetainedPolygon = op.Type == OperationType.RipCut ? Polygon2D.Rectangle(bounds.X, bounds.Y, Math.Max(0, at - kerf / 2), bounds.Height) : Polygon2D.Rectangle(bounds.X, bounds.Y, bounds.Width, Math.Max(0, at - kerf / 2)), WastePolygons = [op.Type == OperationType.RipCut ? Polygon2D.Rectangle(bounds.X + at - kerf / 2, bounds.Y, kerf, bounds.Height) : Polygon2D.Rectangle(bounds.X, bounds.Y + at - kerf / 2, bounds.Width, kerf)] }];
+        if (op.Type == OperationType.RipCut)
         {
             pieces[first] = MakeRectPiece(input, first, bounds.X, bounds.Y, Math.Max(0, at - kerf / 2), bounds.Height, PieceKind.Strip);
             pieces[second] = MakeRectPiece(input, second, bounds.X + at + kerf / 2, bounds.Y, Math.Max(0, bounds.Width - at - kerf / 2), bounds.Height, op.Parameters.GetValueOrDefault("discardSecond", "false") == "true" ? PieceKind.Waste : PieceKind.Strip);
@@ -476,7 +476,7 @@ public sealed class ForwardSimulator
         // projected match only when the total areas differ by no more than the linear tolerance
         // and no key is unmatched. A single missing key already counts twice, once from each side,
         // so any extra or missing region fails both tests.
-        result.GeometryMatchStatus = targetKeys.SequenceEqual(actualKeys) ? VerificationStatus.ExactMatch : result.GeometricMismatch <= settings.GeometryTolerance && result.SpeciesMismatchCount == 0 ? VerificationStatus.ProjectedMatch : VerificationStatus.OutOfTolerance;
+        result.GeometryMatchStatus = targetKeys.SequenceEqual(actualKeys) ? VerificationStatus.VerifiedExact : result.GeometricMismatch <= settings.GeometryTolerance && result.SpeciesMismatchCount == 0 ? VerificationStatus.VerifiedWithinTolerance : VerificationStatus.Invalid;
         var construction = plan is null ? ConstructionCheck.NotChecked() : ConstructionCheck.Evaluate(plan, diagnostics, target.Count);
         result.ConstructionValidityStatus = construction.ConstructionValidityStatus;
         result.GrainValidityStatus = construction.GrainValidityStatus;
@@ -489,14 +489,14 @@ public sealed class ForwardSimulator
             && result.GrainValidityStatus == VerificationAspectStatus.Pass
             && result.MaterialTraceabilityStatus == VerificationAspectStatus.Pass
             && result.KerfValidityStatus == VerificationAspectStatus.Pass
-            && result.PhysicalPlausibilityStatus is VerificationAspectStatus.Pass or VerificationAspectStatus.Minor;
+            && result.PhysicalPlausibilityStatus is VerificationAspectStatus.Pass or VerificationAspectStatus.Warning;
         // A geometric match is reported only when every construction aspect passes. Physical
         // plausibility may also be Minor. If any other aspect fails, the status drops to
         // OutOfTolerance even when the shapes match exactly.
-        result.Status = result.GeometryMatchStatus is VerificationStatus.ExactMatch or VerificationStatus.ProjectedMatch && constructionLegitimate
+        result.Status = result.GeometryMatchStatus is VerificationStatus.VerifiedExact or VerificationStatus.VerifiedWithinTolerance && constructionLegitimate
             ? result.GeometryMatchStatus
-            : VerificationStatus.OutOfTolerance;
-        if (result.GeometryMatchStatus == VerificationStatus.OutOfTolerance) result.Messages.Add("Simulated end-grain result does not match the target pattern.");
+            : VerificationStatus.Invalid;
+        if (result.GeometryMatchStatus == VerificationStatus.Invalid) result.Messages.Add("Simulated end-grain result does not match the target pattern.");
         else if (!constructionLegitimate) result.Messages.Add("Geometrically matched but construction legitimacy did not pass.");
         else result.Messages.Add("Simulated result matches the target pattern and construction legitimacy checks passed.");
         return result;

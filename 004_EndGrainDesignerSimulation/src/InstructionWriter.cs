@@ -19,13 +19,13 @@ public sealed class InstructionWriter
             $"Plan: {plan.Name}",
             $"Verification: {verification.Status}",
             $"Why chosen: {(string.IsNullOrWhiteSpace(plan.Notes) ? "No solver rationale recorded." : plan.Notes)}",
-            $"Estimated stock boards: {plan.Operations.Count(o => o.Type == OperationType.ImportInventory)}",
+            $"Estimated stock boards: {plan.Operations.Count(o => o.Type == OperationType.CreateStock)}",
             $"Estimated waste: {plan.Operations.Sum(o => o.WasteArea):0.###} operation-recorded square units",
-            $"Estimated glue-ups: {plan.Operations.Count(o => o.Type is OperationType.GlueStrips or OperationType.GlueSlices or OperationType.GluePanel or OperationType.GlueEndGrain)}",
-            $"Estimated rip cuts: {plan.Operations.Count(o => o.Type == OperationType.RipStock)}",
-            $"Estimated crosscuts: {plan.Operations.Count(o => o.Type == OperationType.CrosscutStrips)}",
-            $"Estimated angle cuts: {plan.Operations.Count(o => o.Type == OperationType.CrosscutAtAngle)}",
-            $"Estimated complexity: {plan.Operations.Count + plan.Operations.Count(o => o.Type is OperationType.RipStock or OperationType.CrosscutStrips or OperationType.CrosscutAtAngle) + plan.Operations.Count(o => o.Type.ToString().StartsWith("Glue"))}",
+            $"Estimated glue-ups: {plan.Operations.Count(o => o.Type is OperationType.GlueStrips or OperationType.GlueSlices or OperationType.GluePieces or OperationType.CreateSubassembly)}",
+            $"Estimated rip cuts: {plan.Operations.Count(o => o.Type == OperationType.RipCut)}",
+            $"Estimated crosscuts: {plan.Operations.Count(o => o.Type == OperationType.Crosscut)}",
+            $"Estimated angle cuts: {plan.Operations.Count(o => o.Type == OperationType.AngleCut)}",
+            $"Estimated complexity: {plan.Operations.Count + plan.Operations.Count(o => o.Type is OperationType.RipCut or OperationType.Crosscut or OperationType.AngleCut) + plan.Operations.Count(o => o.Type.ToString().StartsWith("Glue"))}",
             string.Empty,
             "Build sequence"
         };
@@ -135,15 +135,15 @@ public sealed class InstructionWriter
 
         return op.Type switch
         {
-            OperationType.ImportInventory => $"Prepare {op.Parameters.GetValueOrDefault("species", "wood")} stock {DimensionText(op)}.",
-            OperationType.RipStock => $"Rip the stock into lengthwise strip stock {KerfText(op)}.",
-            OperationType.CrosscutStrips => $"Crosscut the strip assembly into a slice {KerfText(op)}.",
+            OperationType.CreateStock => $"Prepare {op.Parameters.GetValueOrDefault("species", "wood")} stock {DimensionText(op)}.",
+            OperationType.RipCut => $"Rip the stock into lengthwise strip stock {KerfText(op)}.",
+            OperationType.Crosscut => $"Crosscut the strip assembly into a slice {KerfText(op)}.",
             OperationType.GlueStrips => "Glue matching long-grain strips into a reusable striped panel.",
             OperationType.GlueSlices => "Glue the crosscut slices into the finished end-grain layout.",
-            OperationType.RearrangeSlices => "Rearrange the slices into the target sequence before glue-up.",
+            OperationType.Rearrange => "Rearrange the slices into the target sequence before glue-up.",
             OperationType.Flatten => "Flatten and square the assembly faces.",
-            OperationType.FinishFinalBoard => "Sand, trim, and finish to final board dimensions.",
-            OperationType.UseSharedReusableSolution => "Use an audited physical reusable component from inventory.",
+            OperationType.SandTrim => "Sand, trim, and finish to final board dimensions.",
+            OperationType.UseReusableComponent => "Use an audited physical reusable component from inventory.",
             _ => string.IsNullOrWhiteSpace(op.Description) ? op.Type.ToString() : op.Description
         };
     }

@@ -22,7 +22,7 @@ namespace EndGrainDesigner.Simulation
         /// </summary>
         public VerificationResult Verification { get; set; } = new()
         {
-            Status = VerificationStatus.Pass
+            Status = VerificationStatus.VerifiedExact
         };
     }
 }

@@ -22,7 +22,7 @@ public sealed class SolverAttemptDiagnostic
 }
 public sealed class SolverDiagnostics
 {
-    public SolverOutcome Outcome { get; set; } = SolverOutcome.UnsupportedPatternFamily;
+    public SolverOutcome Outcome { get; set; } = SolverOutcome.UnsupportedPattern;
     public int TargetRegionCount { get; set; }
     public int SpeciesCount { get; set; }
     public bool GeometryValid { get; set; }
@@ -36,10 +36,10 @@ public sealed class SolverDiagnostics
     {
         var title = Outcome switch
         {
-            SolverOutcome.VerifiedSolutionFound => "Verified solution found.",
-            SolverOutcome.InvalidTargetDesign => "Invalid target geometry.",
-            SolverOutcome.UnsupportedPatternFamily => "Valid design, strategy not yet implemented.",
-            SolverOutcome.SupportedStrategyFailed => "Valid design, supported strategy failed.",
+            SolverOutcome.VerifiedSolutionsFound => "Verified solution found.",
+            SolverOutcome.InvalidTarget => "Invalid target geometry.",
+            SolverOutcome.UnsupportedPattern => "Valid design, strategy not yet implemented.",
+            SolverOutcome.CandidatesFailedVerification => "Valid design, supported strategy failed.",
             SolverOutcome.SearchLimitReached => "Search limit reached.",
             SolverOutcome.ProvenNoSolution => "Proven no solution.",
             _ => "Solver cancelled."
@@ -70,6 +70,11 @@ public sealed class SolverDiagnostics
 }
 
 /// <summary>
+/// The verified candidates, best first, and how each strategy fared.
+/// </summary>
+public sealed record SolverRunResult(IReadOnlyList<CandidateSolution> Solutions, SolverDiagnostics Diagnostics);
+
+/// <summary>
 /// Multi-strategy solver: validate target, attempt strategies, keep verified candidates.
 /// </summary>
 public sealed class EndGrainSolver
@@ -97,7 +102,7 @@ public sealed class EndGrainSolver
         diag.TargetMessages.AddRange(targetErrors.Select(i => i.Message));
         if (targetErrors.Count > 0)
         {
-            diag.Outcome = SolverOutcome.InvalidTargetDesign;
+            diag.Outcome = SolverOutcome.InvalidTarget;
             diag.Suggestions.Add("Fix validation errors before solving.");
             return new SolverRunResult(verified, diag);
         }
@@ -117,7 +122,7 @@ public sealed class EndGrainSolver
             else
             {
                 attempt.CandidatesGenerated = 1;
-                if (candidate.Verification.Status is VerificationStatus.Verified or VerificationStatus.VerifiedWithWaste) verified.Add(candidate);
+                if (candidate.Verification.Status is VerificationStatus.VerifiedExact or VerificationStatus.VerifiedWithinTolerance) verified.Add(candidate);
                 else
                 {
                     // A rejected candidate's verification messages are copied into the attempt and
@@ -139,9 +144,9 @@ public sealed class EndGrainSolver
         // SupportedStrategyFailed means at least one strategy produced a candidate and none
         // verified. UnsupportedPatternFamily means every strategy returned null. The outcomes
         // SearchLimitReached and ProvenNoSolution are never set here.
-        diag.Outcome = ordered.Count > 0 ? SolverOutcome.VerifiedSolutionFound : diag.Attempts.Any(a => a.CandidatesGenerated > 0) ? SolverOutcome.SupportedStrategyFailed : SolverOutcome.UnsupportedPatternFamily;
-        if (diag.Outcome == SolverOutcome.UnsupportedPatternFamily) diag.Suggestions.Add("This target may be physically constructible, but no implemented solver strategy currently handles its pattern class.");
-        if (diag.Outcome == SolverOutcome.SupportedStrategyFailed) diag.Suggestions.Add("Generated candidates failed independent simulation; review dimensions, species order, and kerf settings.");
+        diag.Outcome = ordered.Count > 0 ? SolverOutcome.VerifiedSolutionsFound : diag.Attempts.Any(a => a.CandidatesGenerated > 0) ? SolverOutcome.CandidatesFailedVerification : SolverOutcome.UnsupportedPattern;
+        if (diag.Outcome == SolverOutcome.UnsupportedPattern) diag.Suggestions.Add("This target may be physically constructible, but no implemented solver strategy currently handles its pattern class.");
+        if (diag.Outcome == SolverOutcome.CandidatesFailedVerification) diag.Suggestions.Add("Generated candidates failed independent simulation; review dimensions, species order, and kerf settings.");
         return new SolverRunResult(ordered, diag);
     }
     private static string UnsupportedReason(EndGrainProject project)
@@ -176,7 +181,7 @@ internal abstract class SolverStrategyBase : ISolverStrategy
             StrategyName = Name,
             Plan = plan,
             Verification = result.Verification,
-            CutCount = plan.Operations.Count(o => o.Type is OperationType.RipCut or OperationType.CrosscutCut or OperationType.OffsetCut),
+            CutCount = plan.Operations.Count(o => o.Type is OperationType.RipCut or OperationType.Crosscut or OperationType.AngleCut),
             GlueUpCount = plan.Operations.Count(o => o.Type.ToString().StartsWith("Glue")),
             StageCount = plan.Operations.Count,
             EstimatedWaste = result.WasteArea,

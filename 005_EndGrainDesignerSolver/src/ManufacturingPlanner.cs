@@ -84,7 +84,7 @@ public sealed class ManufacturingPlanner
             .ThenBy(x => x.Instance.Id, StringComparer.Ordinal)
             .ToList();
 
-        if (project.ManufacturingPlanner.Mode == ManufacturingPlannerMode.CurrentInventory)
+        if (project.ManufacturingPlanner.Mode == ManufacturingPlannerMode.UseAvailableInventory)
         {
             AllocateInventoryStock(project, result, requirements);
             return;
@@ -104,7 +104,7 @@ public sealed class ManufacturingPlanner
                 // A new estimated stick is never shorter than the piece that opened it, even when
                 // the assumed length is smaller.
                 double estimatedLength = Math.Max(project.ManufacturingPlanner.AssumedLength, needed);
-                remnant = new MutableRemnant($"estimated-stock-{result.StockAllocations.Count + 1}", req.Definition.SpeciesId, RequiredThickness(req.Definition, StockSurfaceState.CompletedSurfaces, project.ManufacturingPlanner), req.Definition.BlankWidth, estimatedLength, req.Definition.GrainAngleDegrees, estimated: true);
+                remnant = new MutableRemnant($"estimated-stock-{result.StockAllocations.Count + 1}", req.Definition.SpeciesId, RequiredThickness(req.Definition, StockSurfaceState.Surfaced, project.ManufacturingPlanner), req.Definition.BlankWidth, estimatedLength, req.Definition.GrainAngleDegrees, estimated: true);
                 remnants.Add(remnant);
                 result.StockAllocations.Add(new ManufacturingStockAllocation(remnant.StockId, remnant.SpeciesId, remnant.Thickness, remnant.Width, remnant.OriginalLength, remnant.PartIds));
             }
@@ -308,12 +308,12 @@ public sealed class ManufacturingPlanner
         string stockPrep;
         // Counts instances per definition; a definition with no instances gets 0.
         var quantities = result.PartDefinitions.ToDictionary(d => d.Id, d => result.PartInstances.Count(i => i.PartDefinitionId == d.Id), StringComparer.Ordinal);
-        stockPrep = project.ManufacturingPlanner.Mode == ManufacturingPlannerMode.CurrentInventory ?
+        stockPrep = project.ManufacturingPlanner.Mode == ManufacturingPlannerMode.UseAvailableInventory ?
             InventoryStockPrepSummary(result) : StockPrepSummary(result.PartDefinitions, quantities);
         plan.Operations.Add(new OperationRecord
         {
             Number = n++,
-            Type = OperationType.PrepareStock,
+            Type = OperationType.CreateStock,
             Description = "Prepare stock by part family.",
             Dimensions = new Dictionary<string, double>
             {
@@ -351,7 +351,7 @@ public sealed class ManufacturingPlanner
             plan.Operations.Add(new OperationRecord
             {
                 Number = n++,
-                Type = cut.CutKind == "square" ? OperationType.Crosscut : OperationType.CutMitered,
+                Type = cut.CutKind == "square" ? OperationType.Crosscut : OperationType.AngleCut,
                 Inputs = result.StockAllocations.Select(a => a.StockId).Distinct(StringComparer.Ordinal).ToList(),
                 Outputs = lines.Select(line => line.Definition.Id + "-edge-" + (line.Cut.EdgeIndex + 1).ToString(CultureInfo.InvariantCulture)).Distinct(StringComparer.Ordinal).ToList(),
                 Description = SawSetupDescription(setupNumber, cut, lines),
@@ -396,7 +396,7 @@ public sealed class ManufacturingPlanner
         plan.Operations.Add(new OperationRecord
         {
             Number = n++,
-            Type = OperationType.ClampAssemble,
+            Type = OperationType.GlueStrips,
             Inputs = result.PartDefinitions.Select(d => d.Id + "-stick").ToList(),
             Outputs = ["long-grain-loaf"],
             Description = "Glue the sticks into one long-grain loaf.",
@@ -430,7 +430,7 @@ public sealed class ManufacturingPlanner
         plan.Operations.Add(new OperationRecord
         {
             Number = n++,
-            Type = OperationType.DryAssemble,
+            Type = OperationType.Rearrange,
             Inputs = ["end-grain-slices"],
             Outputs = ["dry-fit-layout"],
             Description = "Flip and arrange the slices according to the design.",
@@ -447,7 +447,7 @@ public sealed class ManufacturingPlanner
         plan.Operations.Add(new OperationRecord
         {
             Number = n++,
-            Type = OperationType.Glue,
+            Type = OperationType.GlueSlices,
             Inputs = ["dry-fit-layout"],
             Outputs = [hasRepeatableBlocks ? "repeated-block-subassemblies" : "full-board-glue-up"],
             Description = "Glue the final board.",
@@ -943,7 +943,7 @@ public sealed class ManufacturingPlanner
     {
         public List<string> PartIds { get; } = [];
 
-        public MutableRemnant(string stockId, string speciesId, double thickness, double width, double originalLength, double grainAngleDegrees, bool estimated, bool reusable = true, StockSurfaceState surfaceState = StockSurfaceState.CompletedSurfaces)
+        public MutableRemnant(string stockId, string speciesId, double thickness, double width, double originalLength, double grainAngleDegrees, bool estimated, bool reusable = true, StockSurfaceState surfaceState = StockSurfaceState.Surfaced)
             => (StockId, SpeciesId, Thickness, Width, OriginalLength, RemainingLength, GrainAngleDegrees, Estimated, Reusable, SurfaceState) = (stockId, speciesId, thickness, width, originalLength, originalLength, grainAngleDegrees, estimated, reusable, surfaceState);
 
         public string StockId { get; }

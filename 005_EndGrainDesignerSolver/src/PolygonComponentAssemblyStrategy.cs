@@ -33,7 +33,7 @@ internal sealed class PolygonComponentAssemblyStrategy : SolverStrategyBase
             plan.Operations.Add(new OperationRecord
             {
                 Number = plan.Operations.Count + 1,
-                Type = OperationType.NewBoardAtOrigin,
+                Type = OperationType.CreateStock,
                 Outputs = [stock],
                 Description = $"Prepare {region.SpeciesId} stock for shaped component {index + 1}.",
                 Dimensions = new() { ["x"] = bounds.X, ["y"] = bounds.Y, ["width"] = bounds.Width + project.Board.SawKerf, ["length"] = bounds.Height + project.Board.SawKerf, ["thickness"] = project.Board.PreferredStockThickness },
@@ -42,7 +42,7 @@ internal sealed class PolygonComponentAssemblyStrategy : SolverStrategyBase
             plan.Operations.Add(new OperationRecord
             {
                 Number = plan.Operations.Count + 1,
-                Type = OperationType.ShapedComponentCut,
+                Type = OperationType.AngleCut,
                 Inputs = [stock],
                 Outputs = [output, output + "-waste"],
                 Description = $"Cut shaped polygon component {index + 1} from stock.",
@@ -54,7 +54,7 @@ internal sealed class PolygonComponentAssemblyStrategy : SolverStrategyBase
         // Positions are each component's bounding-box corner, listed in the same order as
         // assemblyInputs so index i matches component i+1.
         plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Rearrange, Inputs = assemblyInputs, Outputs = ["component-layout"], Description = "Arrange shaped components along matching edges.", Parameters = new() { ["solverGenerated"] = "true", ["componentAssembly"] = "true", ["positions"] = PositionText(project.TargetDesign.Select(r => new Geometry.Point2D(r.Polygon.Bounds().X, r.Polygon.Bounds().Y))) } });
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.ShapedAssemblyGlueUp, Inputs = ["component-layout"], Outputs = ["final-board"], Description = "Glue shaped components into the final board.", Parameters = new() { ["solverGenerated"] = "true" } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GluePieces, Inputs = ["component-layout"], Outputs = ["final-board"], Description = "Glue shaped components into the final board.", Parameters = new() { ["solverGenerated"] = "true" } });
         // Half the flattening allowance is taken here; the strip plan spends the other half on its
         // first panel.
         plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Flatten, Inputs = ["final-board"], Outputs = ["finished-board"], Description = "Flatten and finish the polygon component assembly.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance / 2 }, Parameters = new() { ["solverGenerated"] = "true" } });

@@ -38,10 +38,10 @@ internal sealed class RectangularRowColumnAssemblyStrategy : SolverStrategyBase
             Notes = "Chosen because the target requires a slicing-tree decomposition where different child assemblies use different row/column directions. " + root.Describe()
         };
         var rootName = BuildNode(plan, project, root, "board");
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GlueLayout, Inputs = { rootName }, Outputs = { "final-board" }, Description = "Glue child assemblies into the final recursive rectangular panel.", Parameters = new() { ["solverGenerated"] = "true", ["recursiveAssembly"] = "true" } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GluePieces, Inputs = { rootName }, Outputs = { "final-board" }, Description = "Glue child assemblies into the final recursive rectangular panel.", Parameters = new() { ["solverGenerated"] = "true", ["recursiveAssembly"] = "true" } });
         // The flattening loss is recorded as half of FlatteningAllowance, the same in all three
         // plans.
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.FlattenAndFinish, Inputs = { "final-board" }, Outputs = { "finished-board" }, Description = "Flatten final panel.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance / 2.0 }, Parameters = new() { ["solverGenerated"] = "true" } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Flatten, Inputs = { "final-board" }, Outputs = { "finished-board" }, Description = "Flatten final panel.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance / 2.0 }, Parameters = new() { ["solverGenerated"] = "true" } });
         return plan;
     }
 
@@ -77,9 +77,9 @@ internal sealed class RectangularRowColumnAssemblyStrategy : SolverStrategyBase
         // Each row is represented by its first region, so this checks that the bands stack with no
         // gap over the full board length.
         if (!CoversLine(rows.Select(row => row[0].Polygon.Bounds()).ToList(), project.Board.FinishedLength, project.Board.GeometryTolerance, false)) return null;
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.ArrangeLayout, Inputs = rowOutputs, Outputs = { "final-row-layout" }, Description = "Arrange completed row assemblies top-to-bottom.", Parameters = new() { ["solverGenerated"] = "true", ["componentAssembly"] = "true", ["positions"] = PositionText(rows.Select(row => new Point2D(0, row[0].Polygon.Bounds().Y))) } });
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GlueLayout, Inputs = { "final-row-layout" }, Outputs = { "final-board" }, Description = "Glue row assemblies into the final panel.", Parameters = new() { ["solverGenerated"] = "true" } });
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.FlattenAndFinish, Inputs = { "final-board" }, Outputs = { "finished-board" }, Description = "Flatten and finish the row-assembled board.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance / 2.0 }, Parameters = new() { ["solverGenerated"] = "true" } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Rearrange, Inputs = rowOutputs, Outputs = { "final-row-layout" }, Description = "Arrange completed row assemblies top-to-bottom.", Parameters = new() { ["solverGenerated"] = "true", ["componentAssembly"] = "true", ["positions"] = PositionText(rows.Select(row => new Point2D(0, row[0].Polygon.Bounds().Y))) } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GluePieces, Inputs = { "final-row-layout" }, Outputs = { "final-board" }, Description = "Glue row assemblies into the final panel.", Parameters = new() { ["solverGenerated"] = "true" } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Flatten, Inputs = { "final-board" }, Outputs = { "finished-board" }, Description = "Flatten and finish the row-assembled board.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance / 2.0 }, Parameters = new() { ["solverGenerated"] = "true" } });
         return plan;
     }
 
@@ -108,9 +108,9 @@ internal sealed class RectangularRowColumnAssemblyStrategy : SolverStrategyBase
         }
 
         if (!CoversLine(columns.Select(column => column[0].Polygon.Bounds()).ToList(), project.Board.FinishedWidth, project.Board.GeometryTolerance, true)) return null;
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.ArrangeLayout, Inputs = columnOutputs, Outputs = { "final-column-layout" }, Description = "Arrange completed column assemblies left-to-right.", Parameters = new() { ["solverGenerated"] = "true", ["componentAssembly"] = "true", ["positions"] = PositionText(columns.Select(column => new Point2D(column[0].Polygon.Bounds().X, 0))) } });
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GlueLayout, Inputs = { "final-column-layout" }, Outputs = { "final-board" }, Description = "Glue column assemblies into the final panel.", Parameters = new() { ["solverGenerated"] = "true" } });
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.FlattenAndFinish, Inputs = { "final-board" }, Outputs = { "finished-board" }, Description = "Flatten and finish the column-assembled board.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance / 2.0 }, Parameters = new() { ["solverGenerated"] = "true" } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Rearrange, Inputs = columnOutputs, Outputs = { "final-column-layout" }, Description = "Arrange completed column assemblies left-to-right.", Parameters = new() { ["solverGenerated"] = "true", ["componentAssembly"] = "true", ["positions"] = PositionText(columns.Select(column => new Point2D(column[0].Polygon.Bounds().X, 0))) } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GluePieces, Inputs = { "final-column-layout" }, Outputs = { "final-board" }, Description = "Glue column assemblies into the final panel.", Parameters = new() { ["solverGenerated"] = "true" } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Flatten, Inputs = { "final-board" }, Outputs = { "finished-board" }, Description = "Flatten and finish the column-assembled board.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance / 2.0 }, Parameters = new() { ["solverGenerated"] = "true" } });
         return plan;
     }
 
@@ -137,7 +137,7 @@ internal sealed class RectangularRowColumnAssemblyStrategy : SolverStrategyBase
             plan.Operations.Add(new OperationRecord
             {
                 Number = plan.Operations.Count + 1,
-                Type = OperationType.BuyStock,
+                Type = OperationType.CreateStock,
                 Outputs = { stock },
                 Description = $"Prepare shared {speciesGroup.Key} stock for {prefix}; it will yield {inOrder.Count} retained component(s).",
                 Dimensions = new() { ["x"] = 0, ["y"] = 0, ["width"] = horizontal ? fixedTotal + project.Board.SawKerf * inOrder.Count : fixedSize + project.Board.SawKerf, ["length"] = horizontal ? fixedSize + project.Board.SawKerf : fixedTotal + project.Board.SawKerf * inOrder.Count, ["thickness"] = project.Board.PreferredStockThickness },
@@ -149,7 +149,7 @@ internal sealed class RectangularRowColumnAssemblyStrategy : SolverStrategyBase
             plan.Operations.Add(new OperationRecord
             {
                 Number = plan.Operations.Count + 1,
-                Type = horizontal ? OperationType.RipStock : OperationType.CrosscutStock,
+                Type = horizontal ? OperationType.Crosscut : OperationType.RipCut,
                 Inputs = { stock },
                 Outputs = { strip, waste },
                 Description = horizontal ? $"Crosscut {speciesGroup.Key} stock to {fixedSize:0.###} row height." : $"Rip {speciesGroup.Key} stock to {fixedSize:0.###} column width.",
@@ -170,7 +170,7 @@ internal sealed class RectangularRowColumnAssemblyStrategy : SolverStrategyBase
                 plan.Operations.Add(new OperationRecord
                 {
                     Number = plan.Operations.Count + 1,
-                    Type = horizontal ? OperationType.CrosscutStock : OperationType.RipStock,
+                    Type = horizontal ? OperationType.RipCut : OperationType.Crosscut,
                     Inputs = { currentStrip },
                     Outputs = { pieceName, remainder },
                     Description = $"Cut retained {prefix} component {originalIndex + 1} from shared {speciesGroup.Key} stock to {bounds.Width:0.###} by {bounds.Height:0.###}.",
@@ -186,9 +186,9 @@ internal sealed class RectangularRowColumnAssemblyStrategy : SolverStrategyBase
         // region belongs to exactly one species group.
         var inputs = Enumerable.Range(0, regions.Count).Select(i => piecesByRegionIndex[i]).ToList();
         var layoutName = $"{prefix}-layout";
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.ArrangeLayout, Inputs = inputs, Outputs = { layoutName }, Description = $"Arrange {prefix} components in target order.", Parameters = new() { ["solverGenerated"] = "true", ["componentAssembly"] = "true", ["positions"] = PositionText(regions.Select(r => new Point2D(r.Polygon.Bounds().X, r.Polygon.Bounds().Y))) } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Rearrange, Inputs = inputs, Outputs = { layoutName }, Description = $"Arrange {prefix} components in target order.", Parameters = new() { ["solverGenerated"] = "true", ["componentAssembly"] = "true", ["positions"] = PositionText(regions.Select(r => new Point2D(r.Polygon.Bounds().X, r.Polygon.Bounds().Y))) } });
         var assemblyName = $"{prefix}-assembly";
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GlueLayout, Inputs = { layoutName }, Outputs = { assemblyName }, Description = $"Glue {prefix} components into an assembly.", Parameters = new() { ["solverGenerated"] = "true" } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GluePieces, Inputs = { layoutName }, Outputs = { assemblyName }, Description = $"Glue {prefix} components into an assembly.", Parameters = new() { ["solverGenerated"] = "true" } });
         return assemblyName;
     }
 
@@ -241,9 +241,9 @@ internal sealed class RectangularRowColumnAssemblyStrategy : SolverStrategyBase
     private static string CombineChildren(ConstructionPlan plan, IReadOnlyList<string> inputs, IReadOnlyList<Point2D> positions, string prefix, string description)
     {
         var layoutName = $"{prefix}-layout";
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.ArrangeLayout, Inputs = inputs.ToList(), Outputs = { layoutName }, Description = description, Parameters = new() { ["solverGenerated"] = "true", ["componentAssembly"] = "true", ["recursiveAssembly"] = "true", ["positions"] = PositionText(positions) } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Rearrange, Inputs = inputs.ToList(), Outputs = { layoutName }, Description = description, Parameters = new() { ["solverGenerated"] = "true", ["componentAssembly"] = "true", ["recursiveAssembly"] = "true", ["positions"] = PositionText(positions) } });
         var assemblyName = $"{prefix}-assembly";
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GlueLayout, Inputs = { layoutName }, Outputs = { assemblyName }, Description = "Glue child assemblies.", Parameters = new() { ["solverGenerated"] = "true", ["recursiveAssembly"] = "true" } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GluePieces, Inputs = { layoutName }, Outputs = { assemblyName }, Description = "Glue child assemblies.", Parameters = new() { ["solverGenerated"] = "true", ["recursiveAssembly"] = "true" } });
         return assemblyName;
     }
 
