@@ -151,7 +151,7 @@ public partial class MainWindow : Window
     {
         // The rotation stem is skipped here because it is drawn below as a circle, not as a square
         // marker.
-        foreach (var handle in _handleHitTest.ModelHandlePoints(region.Polygon.Bounds()).Where(p => p.Key != EditorHandleKind.RotationStem))
+        foreach (var handle in _handleHitTest.ModelHandlePoints(region.Polygon.Bounds()).Where(p => p.Key != EditorHandleKind.Rotation))
         {
             var screen = ToScreen(handle.Value);
             var marker = new Rectangle { Width = 9, Height = 9, Fill = Brushes.White, Stroke = Brushes.DeepSkyBlue, StrokeThickness = 2, IsHitTestVisible = false };
@@ -418,7 +418,7 @@ public partial class MainWindow : Window
         if (handle != EditorHandleKind.None && _viewModel.SelectedRegion is not null)
         {
             _activeHandle = handle;
-            _isRotating = handle == EditorHandleKind.RotationStem;
+            _isRotating = handle == EditorHandleKind.Rotation;
             _isMoving = false;
             _dragStartBounds = _viewModel.SelectedRegion.Polygon.Bounds();
             _viewModel.BeginUndoScope(_isRotating ? "Rotate region" : "Resize region");
@@ -437,7 +437,7 @@ public partial class MainWindow : Window
         // again against the new selection so the drag mode matches it.
         _viewModel.SelectRegion(hit, Keyboard.Modifiers.HasFlag(ModifierKeys.Control));
         _activeHandle = HitSelectedHandle(p);
-        _isRotating = _activeHandle == EditorHandleKind.RotationStem;
+        _isRotating = _activeHandle == EditorHandleKind.Rotation;
         _isMoving = _activeHandle == EditorHandleKind.None && !_isRotating;
         _dragStartBounds = hit.Polygon.Bounds();
         // Each drag opens one undo scope, so a whole drag undoes as a single step.
@@ -478,7 +478,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (_activeHandle != EditorHandleKind.None && _activeHandle != EditorHandleKind.RotationStem && _dragStartBounds is not null && e.LeftButton == MouseButtonState.Pressed)
+        if (_activeHandle != EditorHandleKind.None && _activeHandle != EditorHandleKind.Rotation && _dragStartBounds is not null && e.LeftButton == MouseButtonState.Pressed)
         {
             ResizeFromHandle(model, Keyboard.Modifiers.HasFlag(ModifierKeys.Shift));
             return;
@@ -734,7 +734,7 @@ public partial class MainWindow : Window
             EditorHandleKind.TopRight or EditorHandleKind.BottomLeft => Cursors.SizeNESW,
             EditorHandleKind.Top or EditorHandleKind.Bottom => Cursors.SizeNS,
             EditorHandleKind.Left or EditorHandleKind.Right => Cursors.SizeWE,
-            EditorHandleKind.RotationStem => Cursors.Hand,
+            EditorHandleKind.Rotation => Cursors.Hand,
             _ => Cursors.Arrow
         };
     }

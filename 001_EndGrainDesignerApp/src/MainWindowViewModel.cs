@@ -65,9 +65,9 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     public double GridSpacing { get; set; } = 0.25;
     public IReadOnlyList<RepeatStaggerLayoutOption> StaggerLayoutOptions { get; } =
     [
-        new("Aligned", RepeatStaggerLayout.None),
-        new("Stagger rows", RepeatStaggerLayout.HorizontalStaggerAlternateRows),
-        new("Stagger columns", RepeatStaggerLayout.VerticalStaggerAlternateColumns)
+        new("Aligned", RepeatStaggerLayout.Aligned),
+        new("Stagger rows", RepeatStaggerLayout.StaggerRows),
+        new("Stagger columns", RepeatStaggerLayout.StaggerColumns)
     ];
     public IReadOnlyList<RepeatStaggerAmountOption> StaggerAmountOptions { get; } =
     [
@@ -82,12 +82,12 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     public IReadOnlyList<RepeatArrangementOption> ArrangementOptions { get; } = new[]
     {
         new RepeatArrangementOption("None", RepeatRule.None, string.Empty, string.Empty, false),
-        new RepeatArrangementOption("Flip every other row", RepeatRule.FlipAlternateRows, string.Empty, string.Empty, false),
-        new RepeatArrangementOption("Flip every other column", RepeatRule.FlipAlternateColumns, string.Empty, string.Empty, false),
-        new RepeatArrangementOption("Mirror every other row", RepeatRule.MirrorAlternateRows, string.Empty, string.Empty, false),
-        new RepeatArrangementOption("Mirror every other column", RepeatRule.MirrorAlternateColumns, string.Empty, string.Empty, false),
+        new RepeatArrangementOption("Flip every other row", RepeatRule.FlipEveryOtherRowVertical, string.Empty, string.Empty, false),
+        new RepeatArrangementOption("Flip every other column", RepeatRule.FlipEveryOtherColumnHorizontal, string.Empty, string.Empty, false),
+        new RepeatArrangementOption("Mirror every other row", RepeatRule.MirrorEveryOtherRowHorizontal, string.Empty, string.Empty, false),
+        new RepeatArrangementOption("Mirror every other column", RepeatRule.MirrorEveryOtherColumnVertical, string.Empty, string.Empty, false),
         new RepeatArrangementOption("Rotate every other block 180°", RepeatRule.RotateEveryOtherBlock180, string.Empty, string.Empty, false),
-        new RepeatArrangementOption("Checkerboard orientation", RepeatRule.CheckerboardOrientation, string.Empty, string.Empty, false)
+        new RepeatArrangementOption("Checkerboard orientation", RepeatRule.CheckerboardAlternate180, string.Empty, string.Empty, false)
     };
     public IReadOnlyList<RepeatCommitSizingOption> CommitSizingOptions { get; } =
     [
@@ -157,14 +157,14 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     public double RepeatGap { get => Project.RepeatBlock?.GapBetweenBlocks ?? 0; set { EnsureRepeatBlock(); Project.RepeatBlock!.GapBetweenBlocks = Math.Max(0, value); OnRepeatChanged("Repeat block gap updated."); } }
     public RepeatStaggerLayout StaggerLayout
     {
-        get => Project.RepeatBlock?.StaggerLayout ?? RepeatStaggerLayout.None;
+        get => Project.RepeatBlock?.StaggerLayout ?? RepeatStaggerLayout.Aligned;
         set
         {
             EnsureRepeatBlock();
             Project.RepeatBlock!.StaggerLayout = value;
             // An aligned layout has no staggered edges, so edge handling goes back to the only
             // supported mode.
-            if (value == RepeatStaggerLayout.None)
+            if (value == RepeatStaggerLayout.Aligned)
                 Project.RepeatBlock.StaggerEdgeHandling = RepeatStaggerEdgeHandling.KeepFullStaggeredLayout;
             OnRepeatChanged("Repeat layout updated.");
         }
@@ -208,12 +208,12 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         // the combo box snaps back to the enabled choice.
         set { if (value == null) return; if (!value.IsEnabled) StaggerEdgeHandling = RepeatStaggerEdgeHandling.CropToCleanRectangle; else if (StaggerEdgeHandling != value.EdgeHandling) StaggerEdgeHandling = value.EdgeHandling; }
     }
-    public bool IsStaggerLayoutSelected => StaggerLayout != RepeatStaggerLayout.None;
+    public bool IsStaggerLayoutSelected => StaggerLayout != RepeatStaggerLayout.Aligned;
     public bool IsCustomStaggerSelected => IsStaggerLayoutSelected && StaggerAmountMode == RepeatStaggerAmountMode.Custom;
     public string StaggerLayoutStatus => StaggerLayout switch
     {
-        RepeatStaggerLayout.HorizontalStaggerAlternateRows => StaggerAmountMode == RepeatStaggerAmountMode.HalfBlock ? "Odd rows shift horizontally by half the base-block width." : "Odd rows shift horizontally by the custom offset.",
-        RepeatStaggerLayout.VerticalStaggerAlternateColumns => StaggerAmountMode == RepeatStaggerAmountMode.HalfBlock ? "Odd columns shift vertically by half the base-block height." : "Odd columns shift vertically by the custom offset.",
+        RepeatStaggerLayout.StaggerRows => StaggerAmountMode == RepeatStaggerAmountMode.HalfBlock ? "Odd rows shift horizontally by half the base-block width." : "Odd rows shift horizontally by the custom offset.",
+        RepeatStaggerLayout.StaggerColumns => StaggerAmountMode == RepeatStaggerAmountMode.HalfBlock ? "Odd columns shift vertically by half the base-block height." : "Odd columns shift vertically by the custom offset.",
         _ => "Layout is aligned; no stagger offset is applied."
     };
     public RepeatRule RepeatRule { get => Project.RepeatBlock?.Rule ?? RepeatRule.None; set { EnsureRepeatBlock(); Project.RepeatBlock!.Rule = value; OnRepeatChanged($"Arrangement set to {ArrangementLabel(value)}."); } }
@@ -620,13 +620,13 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         var planner = new ManufacturingPlanner().Plan(Project);
         var verification = new VerificationResult
         {
-            Status = VerificationStatus.Passed,
-            GeometryMatchStatus = VerificationStatus.Passed,
-            ConstructionValidityStatus = VerificationAspectStatus.Passed,
-            GrainValidityStatus = VerificationAspectStatus.Passed,
-            MaterialTraceabilityStatus = VerificationAspectStatus.Passed,
-            KerfValidityStatus = VerificationAspectStatus.Passed,
-            PhysicalPlausibilityStatus = VerificationAspectStatus.NotVerified,
+            Status = VerificationStatus.VerifiedExact,
+            GeometryMatchStatus = VerificationStatus.VerifiedExact,
+            ConstructionValidityStatus = VerificationAspectStatus.Pass,
+            GrainValidityStatus = VerificationAspectStatus.Pass,
+            MaterialTraceabilityStatus = VerificationAspectStatus.Pass,
+            KerfValidityStatus = VerificationAspectStatus.Pass,
+            PhysicalPlausibilityStatus = VerificationAspectStatus.NotChecked,
             Messages = new List<string> { "Manufacturing planner output batches part definitions, stock allocation, cuts, remnants, and assembly order; it is not a forward-simulated geometric proof." }
         };
         return new CandidateSolution
@@ -634,7 +634,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             StrategyName = "Batched manufacturing planner",
             Plan = planner.ConstructionPlan,
             Verification = verification,
-            CutCount = planner.ConstructionPlan.Operations.Count(o => o.Type is OperationType.RipCut or OperationType.CrosscutBlank or OperationType.TrimToLength),
+            CutCount = planner.ConstructionPlan.Operations.Count(o => o.Type is OperationType.RipCut or OperationType.Crosscut or OperationType.AngleCut),
             GlueUpCount = planner.ConstructionPlan.Operations.Count(o => o.Type.ToString().StartsWith("Glue")),
             StageCount = planner.ConstructionPlan.Operations.Count,
             EstimatedWaste = planner.Remnants.Where(r => !r.Usable).Sum(r => r.Width * r.RemainingLength),
@@ -1154,7 +1154,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         // positive overlap or duplication is rejected; any other topology kind passes.
         for (var i = 0; i < generated.Count; i++)
         for (var j = i + 1; j < generated.Count; j++)
-            if (topology.Classify(generated[i].Polygon, generated[j].Polygon, geometryTolerance).Kind is RegionTopologyKind.PositiveOverlap or RegionTopologyKind.Duplicate)
+            if (topology.Classify(generated[i].Polygon, generated[j].Polygon, geometryTolerance).Kind is RegionTopologyKind.InteriorOverlap or RegionTopologyKind.DuplicateGeometry)
                 throw new InvalidOperationException($"Preview contains overlapping geometry between {generated[i].Label} and {generated[j].Label}.");
         var bounds = BoundsOf(generated);
         // The generated layout must start at the origin and span OverallWidth x OverallHeight,
@@ -1186,14 +1186,14 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     {
         // In C#, -1 % 2 is -1, so only non-negative odd rows are shifted. The same holds for
         // columns below.
-        if (design.StaggerLayout != RepeatStaggerLayout.HorizontalStaggerAlternateRows || row % 2 != 1)
+        if (design.StaggerLayout != RepeatStaggerLayout.StaggerRows || row % 2 != 1)
             return 0;
         return design.EffectiveStaggerOffset;
     }
 
     private static double PreviewVerticalStaggerOffset(RepeatBlockDesign design, int column)
     {
-        if (design.StaggerLayout != RepeatStaggerLayout.VerticalStaggerAlternateColumns || column % 2 != 1)
+        if (design.StaggerLayout != RepeatStaggerLayout.StaggerColumns || column % 2 != 1)
             return 0;
         return design.EffectiveStaggerOffset;
     }
@@ -1240,29 +1240,29 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     public static IReadOnlyList<RepeatArrangementOption> AllVisibleArrangementOptions { get; } = new[]
     {
         new RepeatArrangementOption("None", RepeatRule.None, "Repeats the base block unchanged.", "-> ->\n-> ->", false),
-        new RepeatArrangementOption("Flip vertically on alternating rows", RepeatRule.FlipAlternateRows, "Flips every other row of base blocks vertically.", "-> ->\nv  v", false),
-        new RepeatArrangementOption("Flip vertically on alternating columns", RepeatRule.FlipAlternateColumns, "Flips every other column of base blocks vertically.", "-> v\n-> v", false),
-        new RepeatArrangementOption("Mirror horizontally on alternating rows", RepeatRule.MirrorAlternateRows, "Mirrors every other row of base blocks horizontally.", "-> ->\n<- <-", false),
-        new RepeatArrangementOption("Mirror horizontally on alternating columns", RepeatRule.MirrorAlternateColumns, "Mirrors every other column of base blocks horizontally.", "-> <-\n-> <-", false),
+        new RepeatArrangementOption("Flip vertically on alternating rows", RepeatRule.FlipEveryOtherRowVertical, "Flips every other row of base blocks vertically.", "-> ->\nv  v", false),
+        new RepeatArrangementOption("Flip vertically on alternating columns", RepeatRule.FlipEveryOtherColumnHorizontal, "Flips every other column of base blocks vertically.", "-> v\n-> v", false),
+        new RepeatArrangementOption("Mirror horizontally on alternating rows", RepeatRule.MirrorEveryOtherRowHorizontal, "Mirrors every other row of base blocks horizontally.", "-> ->\n<- <-", false),
+        new RepeatArrangementOption("Mirror horizontally on alternating columns", RepeatRule.MirrorEveryOtherColumnVertical, "Mirrors every other column of base blocks horizontally.", "-> <-\n-> <-", false),
         new RepeatArrangementOption("Mirror every other block horizontally", RepeatRule.CheckerboardHorizontalMirror, "Mirrors alternating base blocks horizontally in checkerboard order.", "-> <-\n<- ->", false),
         new RepeatArrangementOption("Flip every other block vertically", RepeatRule.CheckerboardVerticalFlip, "Flips alternating base blocks vertically in checkerboard order.", "-> v\nv  ->", false),
         new RepeatArrangementOption("Rotate every other block 180 degrees", RepeatRule.RotateEveryOtherBlock180, "Rotates alternating base blocks by 180 degrees. Symmetric base blocks may appear unchanged.", "-> <-\n<- ->", false),
-        new RepeatArrangementOption("Checkerboard horizontal mirror", RepeatRule.AlternateBlockFlipX, "Mirrors alternating checkerboard blocks horizontally.", "-> <-\n<- ->", false),
-        new RepeatArrangementOption("Checkerboard vertical flip", RepeatRule.AlternateBlockFlipY, "Flips alternating checkerboard blocks vertically.", "-> v\nv  ->", false),
-        new RepeatArrangementOption("Checkerboard 180-degree rotation", RepeatRule.CheckerboardOrientation, "Rotates alternating checkerboard blocks by 180 degrees.", "-> <-\n<- ->", false),
+        new RepeatArrangementOption("Checkerboard horizontal mirror", RepeatRule.MirrorEveryOtherBlockHorizontal, "Mirrors alternating checkerboard blocks horizontally.", "-> <-\n<- ->", false),
+        new RepeatArrangementOption("Checkerboard vertical flip", RepeatRule.FlipEveryOtherBlockVertical, "Flips alternating checkerboard blocks vertically.", "-> v\nv  ->", false),
+        new RepeatArrangementOption("Checkerboard 180-degree rotation", RepeatRule.CheckerboardAlternate180, "Rotates alternating checkerboard blocks by 180 degrees.", "-> <-\n<- ->", false),
         new RepeatArrangementOption("Four-way mirrored tiles", RepeatRule.FourWayMirroredTiles, "Uses none, horizontal mirror, vertical flip, and 180-degree rotation in each 2x2 group.", "-> <-\nv  ^", false),
         new RepeatArrangementOption("Alternating row reversal", RepeatRule.AlternatingRowReversal, "Reverses odd row order and mirrors those blocks horizontally. With identical repeated blocks this may look the same as horizontal row mirror.", "1 2 3\n<3 <2 <1", false),
         new RepeatArrangementOption("Alternating column reversal", RepeatRule.AlternatingColumnReversal, "Reverses odd column order and flips those blocks vertically. With identical repeated blocks this may look the same as vertical column flip.", "1 v\n2 v\n3 v", false),
-        new RepeatArrangementOption("Rotate alternating rows 90 degrees clockwise", RepeatRule.RotateAlternateRows90Clockwise, "Rotates every other row 90 degrees clockwise. Requires a square base block.", "-> ->\nv  v", true),
-        new RepeatArrangementOption("Rotate alternating rows 90 degrees counterclockwise", RepeatRule.RotateAlternateRows90CounterClockwise, "Rotates every other row 90 degrees counterclockwise. Requires a square base block.", "-> ->\n^  ^", true),
-        new RepeatArrangementOption("Rotate alternating columns 90 degrees clockwise", RepeatRule.RotateAlternateColumns90Clockwise, "Rotates every other column 90 degrees clockwise. Requires a square base block.", "-> v\n-> v", true),
-        new RepeatArrangementOption("Rotate alternating columns 90 degrees counterclockwise", RepeatRule.RotateAlternateColumns90CounterClockwise, "Rotates every other column 90 degrees counterclockwise. Requires a square base block.", "-> ^\n-> ^", true),
-        new RepeatArrangementOption("Checkerboard 90 degrees clockwise", RepeatRule.CheckerboardRotate90Clockwise, "Rotates alternating checkerboard blocks 90 degrees clockwise. Requires a square base block.", "-> v\nv  ->", true),
-        new RepeatArrangementOption("Checkerboard 90 degrees counterclockwise", RepeatRule.CheckerboardRotate90CounterClockwise, "Rotates alternating checkerboard blocks 90 degrees counterclockwise. Requires a square base block.", "-> ^\n^  ->", true),
-        new RepeatArrangementOption("Alternate 90 degrees clockwise/counterclockwise", RepeatRule.AlternateBlocks90CWCCW, "Alternates 90-degree clockwise and counterclockwise rotations. Requires a square base block.", "v  ^\n^  v", true),
-        new RepeatArrangementOption("Four-way rotation", RepeatRule.FourWayRotation90Increments, "Applies 0, 90, 180, and 270 degrees by repeat-cell parity. Requires a square base block.", "-> v\n^  <-", true),
+        new RepeatArrangementOption("Rotate alternating rows 90 degrees clockwise", RepeatRule.RotateAlternatingRows90Clockwise, "Rotates every other row 90 degrees clockwise. Requires a square base block.", "-> ->\nv  v", true),
+        new RepeatArrangementOption("Rotate alternating rows 90 degrees counterclockwise", RepeatRule.RotateAlternatingRows90Counterclockwise, "Rotates every other row 90 degrees counterclockwise. Requires a square base block.", "-> ->\n^  ^", true),
+        new RepeatArrangementOption("Rotate alternating columns 90 degrees clockwise", RepeatRule.RotateAlternatingColumns90Clockwise, "Rotates every other column 90 degrees clockwise. Requires a square base block.", "-> v\n-> v", true),
+        new RepeatArrangementOption("Rotate alternating columns 90 degrees counterclockwise", RepeatRule.RotateAlternatingColumns90Counterclockwise, "Rotates every other column 90 degrees counterclockwise. Requires a square base block.", "-> ^\n-> ^", true),
+        new RepeatArrangementOption("Checkerboard 90 degrees clockwise", RepeatRule.Checkerboard90Clockwise, "Rotates alternating checkerboard blocks 90 degrees clockwise. Requires a square base block.", "-> v\nv  ->", true),
+        new RepeatArrangementOption("Checkerboard 90 degrees counterclockwise", RepeatRule.Checkerboard90Counterclockwise, "Rotates alternating checkerboard blocks 90 degrees counterclockwise. Requires a square base block.", "-> ^\n^  ->", true),
+        new RepeatArrangementOption("Alternate 90 degrees clockwise/counterclockwise", RepeatRule.Alternate90ClockwiseCounterclockwise, "Alternates 90-degree clockwise and counterclockwise rotations. Requires a square base block.", "v  ^\n^  v", true),
+        new RepeatArrangementOption("Four-way rotation", RepeatRule.FourWayRotationalRepeat, "Applies 0, 90, 180, and 270 degrees by repeat-cell parity. Requires a square base block.", "-> v\n^  <-", true),
         new RepeatArrangementOption("Pinwheel clockwise", RepeatRule.PinwheelClockwise, "Creates clockwise 2x2 pinwheel orientation groups. Requires a square base block.", "-> v\n^  <-", true),
-        new RepeatArrangementOption("Pinwheel counterclockwise", RepeatRule.PinwheelCounterClockwise, "Creates counterclockwise 2x2 pinwheel orientation groups. Requires a square base block.", "-> ^\nv  <-", true)
+        new RepeatArrangementOption("Pinwheel counterclockwise", RepeatRule.PinwheelCounterclockwise, "Creates counterclockwise 2x2 pinwheel orientation groups. Requires a square base block.", "-> ^\nv  <-", true)
     };
     public static void LogExceptionForDiagnostics(Exception ex, RepeatBlockDesign? repeatBlock, string? path = null)
     {
