@@ -188,9 +188,9 @@ public sealed class RepeatBlockService
             return null;
         }
 
-        // The first cell is every region whose bounds start inside the top-left cell area, widened
-        // by the tolerance.
-        var firstCell = project.TargetDesign.Where(r => r.Polygon.Bounds().X < minW + project.Board.GeometryTolerance && r.Polygon.Bounds().Y < minH + project.Board.GeometryTolerance).ToList();
+        // The first cell is every region whose bounds start before the next cell, less the
+        // tolerance; a region that starts at minW or minH belongs to the next cell.
+        var firstCell = project.TargetDesign.Where(r => r.Polygon.Bounds().X < minW - project.Board.GeometryTolerance && r.Polygon.Bounds().Y < minH - project.Board.GeometryTolerance).ToList();
         if (firstCell.Count == 0)
         {
             return null;
