@@ -114,13 +114,18 @@ public class SolverTests
     }
 
     [Fact]
-    public void ProjectSurvivesTheUndoJsonRoundTrip()
+    public void SolvedProjectSurvivesTheUndoJsonRoundTrip()
     {
-        var project = SampleProjectFactory.Chevron();
+        var project = Board(4, 4,
+            new DesignRegion { SpeciesId = "maple", Polygon = new Polygon2D([new(0, 0), new(4, 0), new(0, 4)]) },
+            new DesignRegion { SpeciesId = "walnut", Polygon = new Polygon2D([new(4, 0), new(4, 4), new(0, 4)]) });
+        project.CandidateSolutions = new EndGrainSolver().Solve(project).ToList();
+        project.CandidateSolutions.Add(new CandidateSolution { Plan = new ManufacturingPlanner().Plan(project).ConstructionPlan });
 
         var copy = JsonSerializer.Deserialize<EndGrainProject>(JsonSerializer.Serialize(project))!;
 
         Assert.Equal(project.TargetDesign.Select(r => r.SpeciesId + r.Polygon.CanonicalKey()), copy.TargetDesign.Select(r => r.SpeciesId + r.Polygon.CanonicalKey()));
         Assert.Equal(project.SpeciesLibrary.Count, copy.SpeciesLibrary.Count);
+        Assert.Equal(project.CandidateSolutions.Select(c => c.Plan.Operations.Count), copy.CandidateSolutions.Select(c => c.Plan.Operations.Count));
     }
 }
