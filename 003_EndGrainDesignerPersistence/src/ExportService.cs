@@ -49,7 +49,7 @@ public static class ExportService
     {
         var width = Math.Max(1, (int)Math.Ceiling(project.Board.FinishedWidth * pixelsPerUnit));
         var height = Math.Max(1, (int)Math.Ceiling(project.Board.FinishedLength * pixelsPerUnit));
-        var species = project.SpeciesLibrary.GroupBy(s => s.Id, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+        var species = project.SpeciesLibrary.ToDictionary(s => s.Id, StringComparer.OrdinalIgnoreCase);
         using var bitmap = new SKBitmap(width, height, SKColorType.Rgba8888, SKAlphaType.Unpremul);
         using (var canvas = new SKCanvas(bitmap))
         {
