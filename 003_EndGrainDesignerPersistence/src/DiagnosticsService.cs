@@ -14,10 +14,9 @@ public sealed class DiagnosticsService
     /// </summary>
     public async Task<string> RunSelfTestAsync(string root)
     {
-        var lines = new List<string> { $"End Grain Designer self-test, {DateTime.Now:yyyy-MM-dd HH:mm:ss}", "Samples folder: " + Path.Combine(root, "samples") };
-        var samples = Directory.Exists(Path.Combine(root, "samples"))
-            ? Directory.GetFiles(Path.Combine(root, "samples"), "*.egboard").OrderBy(p => p, StringComparer.Ordinal).ToList()
-            : [];
+        var folder = Path.Combine(root, "samples");
+        var lines = new List<string> { $"End Grain Designer self-test, {DateTime.Now:yyyy-MM-dd HH:mm:ss}", "Samples folder: " + folder };
+        var samples = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.egboard").OrderBy(p => p, StringComparer.Ordinal).ToList() : [];
         if (samples.Count == 0) lines.Add("No .egboard samples found.");
         foreach (var sample in samples)
         {
