@@ -69,9 +69,12 @@ public sealed record GeometryTolerance(double Linear, double Area, double AngleD
 
 public sealed class Polygon2D
 {
+    /// <summary>
+    /// A point equal to the one before it adds nothing, so it is left out.
+    /// </summary>
     public Polygon2D(IReadOnlyList<Point2D> points)
     {
-        Points = points.ToArray();
+        Points = points.Where((p, i) => i == 0 || p != points[i - 1]).ToArray();
     }
 
     public IReadOnlyList<Point2D> Points { get; }

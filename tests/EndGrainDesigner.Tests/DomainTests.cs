@@ -29,6 +29,10 @@ public class DomainTests
         Assert.Throws<InvalidOperationException>(() => editor.CreateRectangle(new Point2D(1, 1), new Point2D(1, 5), "maple", "flat"));
         var bowTie = Assert.Throws<InvalidOperationException>(() => editor.CreatePolygon([new(0, 0), new(2, 2), new(2, 0), new(0, 2)], "maple", "bow tie"));
         Assert.Contains("Polygon edges intersect each other.", bowTie.Message);
+
+        var doubleClicked = editor.CreatePolygon([new(0, 0), new(4, 0), new(0, 4), new(0, 4)], "maple", "t");
+        Assert.Equal(3, doubleClicked.Polygon.Points.Count);
+        Assert.Equal(new Polygon2D([new(0, 0), new(4, 0), new(0, 4)]).CanonicalKey(), doubleClicked.Polygon.CanonicalKey());
     }
 
     [Fact]

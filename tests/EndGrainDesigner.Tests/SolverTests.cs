@@ -49,9 +49,10 @@ public class SolverTests
     [Fact]
     public void TwoTrianglesAreSolvedByPolygonComponentAssembly()
     {
+        // The walnut triangle ends as a double-click leaves it, with its last point twice.
         var project = Board(4, 4,
             new DesignRegion { SpeciesId = "maple", Polygon = new Polygon2D([new(0, 0), new(4, 0), new(0, 4)]) },
-            new DesignRegion { SpeciesId = "walnut", Polygon = new Polygon2D([new(4, 0), new(4, 4), new(0, 4)]) });
+            new DesignRegion { SpeciesId = "walnut", Polygon = new Polygon2D([new(4, 0), new(4, 4), new(0, 4), new(0, 4)]) });
 
         var solution = Assert.Single(new EndGrainSolver().SolveWithDiagnostics(project).Solutions);
 
