@@ -490,7 +490,13 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         RefreshWindowTitle();
         Status = "Loaded first-run checkerboard sample.";
     }
-    private void AddSpecies() { PushUndo("Add species"); Project.SpeciesLibrary.Add(new WoodSpecies { Id = "species-" + (Species.Count + 1), DisplayName = "New species", DisplayColor = "#88aadd", CostPerBoardFoot = 0 }); SyncCollections(); Status = "Species added; edit its name, color, stock, and cost in the table."; }
+    private void AddSpecies()
+    {
+        // The number goes up past any id already in the library, so a removed species leaves no clash.
+        var number = Species.Count + 1;
+        while (Project.SpeciesLibrary.Any(s => string.Equals(s.Id, "species-" + number, StringComparison.OrdinalIgnoreCase))) number++;
+        PushUndo("Add species"); Project.SpeciesLibrary.Add(new WoodSpecies { Id = "species-" + number, DisplayName = "New species", DisplayColor = "#88aadd", CostPerBoardFoot = 0 }); SyncCollections(); Status = "Species added; edit its name, color, stock, and cost in the table.";
+    }
     private void RemoveSpecies()
     {
         if (SelectedSpecies == null) return;
@@ -549,9 +555,13 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         var existing = Project.TargetDesign[0];
         // Board corners are kept only when they lie outside the existing region and do not
         // coincide with one of its vertices. The new polygon is then built from those corners plus
-        // the region's vertices that lie on a board edge.
+        // the region's vertices that lie on a board edge, leaving out each vertex whose two
+        // neighbouring edges both run along the board's boundary (a corner the region covers).
         var corners = new[] { new Point2D(board.X, board.Y), new Point2D(board.Right, board.Y), new Point2D(board.Right, board.Bottom), new Point2D(board.X, board.Bottom) }.Where(c => !RegionEditor.ContainsPoint(existing, c) && !existing.Polygon.Points.Any(p => p.DistanceTo(c) <= Project.Board.GeometryTolerance)).ToList();
-        var edgePoints = existing.Polygon.Points.Where(p => Math.Abs(p.X - board.X) <= Project.Board.GeometryTolerance || Math.Abs(p.X - board.Right) <= Project.Board.GeometryTolerance || Math.Abs(p.Y - board.Y) <= Project.Board.GeometryTolerance || Math.Abs(p.Y - board.Bottom) <= Project.Board.GeometryTolerance).ToList();
+        bool OnBoardEdge(Point2D p) => Math.Abs(p.X - board.X) <= Project.Board.GeometryTolerance || Math.Abs(p.X - board.Right) <= Project.Board.GeometryTolerance || Math.Abs(p.Y - board.Y) <= Project.Board.GeometryTolerance || Math.Abs(p.Y - board.Bottom) <= Project.Board.GeometryTolerance;
+        bool AlongBoardEdge(Point2D a, Point2D b) => OnBoardEdge(a) && OnBoardEdge(b) && OnBoardEdge(new Point2D((a.X + b.X) / 2, (a.Y + b.Y) / 2));
+        var vertices = existing.Polygon.Points;
+        var edgePoints = vertices.Where((p, i) => OnBoardEdge(p) && !(AlongBoardEdge(vertices[(i + vertices.Count - 1) % vertices.Count], p) && AlongBoardEdge(p, vertices[(i + 1) % vertices.Count]))).ToList();
         // Distinct compares points exactly, so two vertices within tolerance of each other both
         // stay in the set.
         var points = edgePoints.Concat(corners).Distinct().ToList();
@@ -872,6 +882,11 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         // every object. If the previous Id is gone, the first entry is selected.
         SelectedSpecies = Species.FirstOrDefault(s => SelectedSpecies?.Id == s.Id) ?? Species.FirstOrDefault();
         SelectedStockItem = StockInventory.FirstOrDefault(s => SelectedStockItem?.Id == s.Id) ?? StockInventory.FirstOrDefault();
+        // Regions are reselected by Id as well; a region that is gone drops out of the selection.
+        var selectedIds = SelectedRegions.Select(r => r.Id).ToList();
+        var primaryId = _selectedRegion?.Id;
+        SelectedRegions.Clear(); foreach (var r in selectedIds.Select(id => Regions.FirstOrDefault(x => x.Id == id)).OfType<DesignRegion>()) SelectedRegions.Add(r);
+        _selectedRegion = SelectedRegions.FirstOrDefault(r => r.Id == primaryId) ?? SelectedRegions.LastOrDefault(); OnSelectionChanged();
         ValidateTarget(); OnPropertyChanged(nameof(Project)); OnPropertyChanged(nameof(ProjectName)); OnPropertyChanged(nameof(Board)); OnPropertyChanged(nameof(BoardWidth)); OnPropertyChanged(nameof(BoardLength)); OnPropertyChanged(nameof(BoardBounds)); OnPropertyChanged(nameof(ManufacturingPlannerMode)); OnPropertyChanged(nameof(ManufacturingPlannerModes)); OnRepeatChanged(); ProjectVisualChanged?.Invoke(this, EventArgs.Empty); RefreshOperations(); RefreshWindowTitle();
     }
     private void RefreshOperations()
