@@ -173,10 +173,13 @@ public sealed class RepeatBlockService
         var minW = bounds.Min(b => b.Width);
         var minH = bounds.Min(b => b.Height);
         var board = new BoardEditor().GetBoardBounds(project.Board);
-        // Floating-point % leaves small remainders. Example: 12 % 4 = 0 passes, 12.5 % 4 = 0.5
-        // fails unless the tolerance is at least 0.5.
-        if (Math.Abs(board.Width % minW) > project.Board.GeometryTolerance ||
-            Math.Abs(board.Height % minH) > project.Board.GeometryTolerance)
+        // Floating-point % leaves small remainders on either side of a whole multiple, so the
+        // distance to the nearer multiple is checked. Example: 12 % 4 = 0 passes, 1.2 % 0.4 just
+        // under 0.4 passes, 12.5 % 4 = 0.5 fails unless the tolerance is at least 0.5.
+        var remX = Math.Abs(board.Width % minW);
+        var remY = Math.Abs(board.Height % minH);
+        if (Math.Min(remX, minW - remX) > project.Board.GeometryTolerance ||
+            Math.Min(remY, minH - remY) > project.Board.GeometryTolerance)
         {
             return null;
         }
