@@ -133,7 +133,7 @@ internal sealed class SimplePdf
             int contentObject = 4 + i*2 + 1;
             var stamp = $"BT /F1 8 Tf 48 28 Td ({Esc("End Grain Designer by Acme Woodcraft")}) Tj ET\nBT /F1 8 Tf 520 28 Td ({Esc($"Page {i + 1} of {_pages.Count}")}) Tj ET\n";
             var content = Ascii(_pages[i].Content + stamp);
-            objects.Add(Ascii($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> >> /Contents {contentObject} 0 R >>"));
+            objects.Add(Ascii($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R /F2 << /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold >> >> >> /Contents {contentObject} 0 R >>"));
             // Length is the byte count of the ASCII content, which equals its character count
             // because Esc maps all non-printable characters to spaces.
             objects.Add(Ascii($"<< /Length {content.Length} >>\nstream\n{Encoding.ASCII.GetString(content)}endstream"));
@@ -174,7 +174,7 @@ internal sealed class PdfPage
     public string Content => _content.ToString();
 
     public void Text(double x, double y, int size, string text, bool bold = false)
-        => _content.Append(CultureInfo.InvariantCulture, $"BT /F1 {size} Tf {x:0.###} {y:0.###} Td ({SimplePdf.Esc(text)}) Tj ET\n");
+        => _content.Append(CultureInfo.InvariantCulture, $"BT /{(bold ? "F2" : "F1")} {size} Tf {x:0.###} {y:0.###} Td ({SimplePdf.Esc(text)}) Tj ET\n");
 
     public void DrawBoard(IReadOnlyList<DesignRegion> regions, IReadOnlyList<WoodSpecies> species, double x, double y, double width, double height, BoardSettings board, bool includeDimensions)
     {
@@ -210,9 +210,10 @@ internal sealed class PdfPage
         {
             _content.Append("0 0 0 RG\n0.5 w\n");
             _content.Append(CultureInfo.InvariantCulture, $"{x:0.###} {y - 12:0.###} m {x + bounds.Width*scale:0.###} {y - 12:0.###} l S\n");
-            Text(x, y - 24, 8, $"{board.FinishedWidth:0.###}\" wide");
-            _content.Append(CultureInfo.InvariantCulture, $"{x + bounds.Width*scale + 12:0.###} {y:0.###} m {x + bounds.Width*scale + 12:0.###} {y + bounds.Height*scale:0.###} l S\n");
-            Text(x + bounds.Width*scale + 18, y + bounds.Height*scale/2, 8, $"{board.FinishedLength:0.###}\" long");
+            Text(x, y - 24, 8, string.Create(CultureInfo.InvariantCulture, $"{board.FinishedWidth:0.###}\" wide"));
+            // The drawing hangs from the top of the box, so the length line runs down from there.
+            _content.Append(CultureInfo.InvariantCulture, $"{x + bounds.Width*scale + 12:0.###} {y + height - bounds.Height*scale:0.###} m {x + bounds.Width*scale + 12:0.###} {y + height:0.###} l S\n");
+            Text(x + bounds.Width*scale + 18, y + height - bounds.Height*scale/2, 8, string.Create(CultureInfo.InvariantCulture, $"{board.FinishedLength:0.###}\" long"));
         }
         _content.Append("Q\n");
     }
