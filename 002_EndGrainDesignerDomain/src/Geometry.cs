@@ -59,6 +59,11 @@ public readonly record struct Transform2D(double M11, double M12, double M21, do
     /// </summary>
     public static Transform2D MirrorX(double x) => new(-1, 0, 0, 1, 2 * x, 0);
 
+    /// <summary>
+    /// Mirrors across the horizontal line through y.
+    /// </summary>
+    public static Transform2D MirrorY(double y) => new(1, 0, 0, -1, 0, 2 * y);
+
     public Point2D Apply(Point2D p) => new((M11 * p.X) + (M12 * p.Y) + OffsetX, (M21 * p.X) + (M22 * p.Y) + OffsetY);
 }
 

@@ -44,14 +44,13 @@ public sealed class ForwardSimulator
                 pieces[output] = new MaterialPiece { Id = output, Label = op.Parameters.GetValueOrDefault("label", output), SpeciesId = species, Width = w, Length = l, Thickness = op.Dimensions.GetValueOrDefault("thickness", 1.5), Kind = PieceKind.RawStock, SourceOperationId = op.Id, Regions = [new DesignRegion { SpeciesId = species, Polygon = Polygon2D.Rectangle(x, y, w, l), Label = op.Parameters.GetValueOrDefault("label", output) }] };
                 break;
             }
-            case OperationType.Translate: TransformInput(op, pieces, r => r.Polygon.Translate(op.Dimensions.GetValueOrDefault("x"), op.Dimensions.GetValueOrDefault("y")), "translate"); break;
-            // Each region rotates about its own centroid, so a multi-region piece does not turn as
-            // one rigid body.
-            case OperationType.Rotate: TransformInput(op, pieces, r => r.Polygon.Transform(Transform2D.Rotation(op.Dimensions.GetValueOrDefault("angle", 90.0), r.Polygon.Centroid())), "rotate"); break;
-            case OperationType.Flip:
-            // Both flip types mirror in X about each region's centroid, so FlipVertical behaves
-            // the same as FlipHorizontal.
-            case OperationType.Mirror: TransformInput(op, pieces, r => r.Polygon.Transform(Transform2D.MirrorX(r.Polygon.Centroid().X)), "flip"); break;
+            case OperationType.Translate: TransformInput(op, pieces, (r, b) => r.Polygon.Translate(op.Dimensions.GetValueOrDefault("x"), op.Dimensions.GetValueOrDefault("y")), "translate"); break;
+            // Rotations and flips turn about the centre of the whole piece's bounds, so a
+            // multi-region piece moves as one rigid body.
+            case OperationType.Rotate: TransformInput(op, pieces, (r, b) => r.Polygon.Transform(Transform2D.Rotation(op.Dimensions.GetValueOrDefault("angle", 90.0), new Point2D(b.X + b.Width / 2, b.Y + b.Height / 2))), "rotate"); break;
+            // Flip mirrors in X (left to right); Mirror is the vertical flip and mirrors in Y.
+            case OperationType.Flip: TransformInput(op, pieces, (r, b) => r.Polygon.Transform(Transform2D.MirrorX(b.X + b.Width / 2)), "flip"); break;
+            case OperationType.Mirror: TransformInput(op, pieces, (r, b) => r.Polygon.Transform(Transform2D.MirrorY(b.Y + b.Height / 2)), "flip"); break;
             case OperationType.Crosscut: case OperationType.RipCut: case OperationType.AngleCut: Cut(op, pieces, result); break;
             case OperationType.GluePieces: case OperationType.GlueSlices:
             case OperationType.CreateSubassembly: Glue(op, pieces, tolerance); break;
@@ -67,15 +66,17 @@ public sealed class ForwardSimulator
         }
     }
 
-    private static void TransformInput(OperationRecord op, Dictionary<string, MaterialPiece> pieces, Func<DesignRegion, Polygon2D> transform, string label)
+    private static void TransformInput(OperationRecord op, Dictionary<string, MaterialPiece> pieces, Func<DesignRegion, Rect2D, Polygon2D> transform, string label)
     {
         // Transforms use only the first input. By default that input is consumed unless "consume"
         // is exactly "true"-less. Any other value keeps both the original and the transformed
-        // copy.
+        // copy. An output with the input's own id replaces it in place. A quarter turn swaps
+        // Width and Length.
         if (!pieces.TryGetValue(op.Inputs.FirstOrDefault() ?? string.Empty, out var input)) throw new InvalidOperationException("Transform input missing.");
         var output = ClonePiece(input); output.Id = op.Outputs.FirstOrDefault() ?? Guid.NewGuid().ToString("n");
-        output.Regions = input.Regions.Select(r => { var clone = CloneRegion(r); clone.Id = Guid.NewGuid().ToString("n"); clone.Polygon = transform(r); clone.Ancestry ??= new RegionAncestry(); clone.Ancestry.SourcePieceId = input.Id; clone.Ancestry.Operations.Add(label); return clone; }).ToList();
-        output.TransformationHistory.Add(label); pieces[output.Id] = output; if (op.Parameters.GetValueOrDefault("consume", "true") == "true") pieces.Remove(input.Id);
+        output.Regions = input.Regions.Select(r => { var clone = CloneRegion(r); clone.Id = Guid.NewGuid().ToString("n"); clone.Polygon = transform(r, BoundsOf(input.Regions)); clone.Ancestry ??= new RegionAncestry(); clone.Ancestry.SourcePieceId = input.Id; clone.Ancestry.Operations.Add(label); return clone; }).ToList();
+        if (label == "rotate" && Math.Abs(op.Dimensions.GetValueOrDefault("angle", 90.0) % 180) == 90) (output.Width, output.Length) = (output.Length, output.Width);
+        output.TransformationHistory.Add(label); pieces[output.Id] = output; if (op.Parameters.GetValueOrDefault("consume", "true") == "true" && !string.Equals(output.Id, input.Id, StringComparison.OrdinalIgnoreCase)) pieces.Remove(input.Id);
     }
 
     private static void Cut(OperationRecord op, Dictionary<string, MaterialPiece> pieces, SimulationResult result)
@@ -134,12 +135,12 @@ public sealed class ForwardSimulator
         // region that straddles the cut comes back as a rectangle. If nothing overlaps and the
         // piece is not waste, a plain rectangle in the source species stands in, so strips never
         // end up with no regions.
-        var clip = new Rect2D(x, y, w, h); var retained = source.Regions.SelectMany(r => ClipRegionToRect(r, clip, id)).ToList();
+        var clip = new Rect2D(x, y, w, h); var retained = source.Regions.SelectMany(r => ClipRegionToRect(r, clip, source.Id)).ToList();
         if (retained.Count == 0 && kind != PieceKind.Waste) retained.Add(new DesignRegion { SpeciesId = source.SpeciesId, Label = id, Polygon = Polygon2D.Rectangle(x, y, w, h), Ancestry = new RegionAncestry { SourcePieceId = source.Id, SourceRegionId = id, Operations = source.TransformationHistory.Concat(new[] { "cut" }).ToList() } });
         return new MaterialPiece { Id = id, Label = id, SpeciesId = source.SpeciesId, Thickness = source.Thickness, Width = w, Length = h, Kind = kind, GrainExposure = source.GrainExposure, LongGrainDirection = source.LongGrainDirection, SourcePieceId = source.Id, Regions = retained, TransformationHistory = source.TransformationHistory.Concat(new[] { "cut" }).ToList() };
     }
 
-    private static IEnumerable<DesignRegion> ClipRegionToRect(DesignRegion region, Rect2D clip, string outputId)
+    private static IEnumerable<DesignRegion> ClipRegionToRect(DesignRegion region, Rect2D clip, string sourcePieceId)
     {
         var sourceBounds = region.Polygon.Bounds();
         var left = Math.Max(sourceBounds.X, clip.X);
@@ -160,7 +161,7 @@ public sealed class ForwardSimulator
             Polygon = Polygon2D.Rectangle(left, top, right - left, bottom - top),
             Ancestry = new RegionAncestry
             {
-                SourcePieceId = outputId,
+                SourcePieceId = sourcePieceId,
                 SourceRegionId = region.Id,
                 MasterBlockRegionId = region.Ancestry?.MasterBlockRegionId ?? string.Empty,
                 BlockRow = region.Ancestry?.BlockRow ?? 0,

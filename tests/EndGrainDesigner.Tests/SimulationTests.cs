@@ -32,6 +32,27 @@ public class SimulationTests
     }
 
     [Fact]
+    public void RotateInPlaceAndMirrorMoveAGluedPanelAsOneBody()
+    {
+        var plan = new ConstructionPlan();
+        plan.Operations.Add(Stock(1, "a", "maple", 1, 3));
+        plan.Operations.Add(Stock(2, "b", "walnut", 1, 3));
+        plan.Operations[1].Dimensions["x"] = 1;
+        plan.Operations.Add(new OperationRecord { Number = 3, Type = OperationType.GluePieces, Inputs = ["a", "b"], Outputs = ["panel"] });
+        plan.Operations.Add(new OperationRecord { Number = 4, Type = OperationType.Rotate, Inputs = ["panel"], Outputs = ["panel"] });
+        plan.Operations.Add(new OperationRecord { Number = 5, Type = OperationType.Mirror, Inputs = ["panel"], Outputs = ["flipped"] });
+
+        var result = new ForwardSimulator().Simulate(plan);
+
+        Assert.True(result.Success);
+        var flipped = result.Pieces.Single();
+        Assert.Equal(("flipped", 3.0, 2.0), (flipped.Id, flipped.Width, flipped.Length));
+        static Rect2D Rounded(Rect2D b) => new(Math.Round(b.X, 9), Math.Round(b.Y, 9), Math.Round(b.Width, 9), Math.Round(b.Height, 9));
+        Assert.Equal(new Rect2D(-0.5, 1.5, 3, 1), Rounded(flipped.Regions.Single(r => r.SpeciesId == "maple").Polygon.Bounds()));
+        Assert.Equal(new Rect2D(-0.5, 0.5, 3, 1), Rounded(flipped.Regions.Single(r => r.SpeciesId == "walnut").Polygon.Bounds()));
+    }
+
+    [Fact]
     public void FailedOperationIsRecordedAndLaterOperationsStillRun()
     {
         var plan = new ConstructionPlan();
