@@ -685,6 +685,9 @@ public sealed class ManufacturingPlanner
             // A line's two physical edges are the same table-saw setup:
             // 89 degrees and 91 degrees differ only by which side is retained.
             double physicalEdgeAngle = Math.Min(absoluteRelativeAngle, 180 - absoluteRelativeAngle);
+            // The angle is taken from the blank width, which runs along Y when the bounds are
+            // taller than wide.
+            if (bounds.Height > bounds.Width) physicalEdgeAngle = 90 - physicalEdgeAngle;
             bool axisAlignedCut = IsAxisAligned(edgeAngle);
             double sawingProgressResidual = axisAlignedCut
                 ? 0

@@ -55,9 +55,9 @@ internal sealed class PolygonComponentAssemblyStrategy : SolverStrategyBase
         // assemblyInputs so index i matches component i+1.
         plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Rearrange, Inputs = assemblyInputs, Outputs = ["component-layout"], Description = "Arrange shaped components along matching edges.", Parameters = new() { ["solverGenerated"] = "true", ["componentAssembly"] = "true", ["positions"] = PositionText(project.TargetDesign.Select(r => new Geometry.Point2D(r.Polygon.Bounds().X, r.Polygon.Bounds().Y))) } });
         plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GluePieces, Inputs = ["component-layout"], Outputs = ["final-board"], Description = "Glue shaped components into the final board.", Parameters = new() { ["solverGenerated"] = "true" } });
-        // Half the flattening allowance is taken here; the strip plan spends the other half on its
-        // first panel.
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Flatten, Inputs = ["final-board"], Outputs = ["finished-board"], Description = "Flatten and finish the polygon component assembly.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance / 2 }, Parameters = new() { ["solverGenerated"] = "true" } });
+        // This plan has no strip panel to flatten first, so the whole flattening allowance is taken
+        // here; the strip plan spends half on its first panel and half on the final board.
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Flatten, Inputs = ["final-board"], Outputs = ["finished-board"], Description = "Flatten and finish the polygon component assembly.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance }, Parameters = new() { ["solverGenerated"] = "true" } });
         return Verify(project, plan);
     }
 

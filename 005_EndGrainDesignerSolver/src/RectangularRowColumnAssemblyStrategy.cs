@@ -39,9 +39,9 @@ internal sealed class RectangularRowColumnAssemblyStrategy : SolverStrategyBase
         };
         var rootName = BuildNode(plan, project, root, "board");
         plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GluePieces, Inputs = { rootName }, Outputs = { "final-board" }, Description = "Glue child assemblies into the final recursive rectangular panel.", Parameters = new() { ["solverGenerated"] = "true", ["recursiveAssembly"] = "true" } });
-        // The flattening loss is recorded as half of FlatteningAllowance, the same in all three
-        // plans.
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Flatten, Inputs = { "final-board" }, Outputs = { "finished-board" }, Description = "Flatten final panel.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance / 2.0 }, Parameters = new() { ["solverGenerated"] = "true" } });
+        // These plans flatten only once, so each takes the whole FlatteningAllowance, the same in
+        // all three plans.
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Flatten, Inputs = { "final-board" }, Outputs = { "finished-board" }, Description = "Flatten final panel.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance }, Parameters = new() { ["solverGenerated"] = "true" } });
         return plan;
     }
 
@@ -79,7 +79,7 @@ internal sealed class RectangularRowColumnAssemblyStrategy : SolverStrategyBase
         if (!CoversLine(rows.Select(row => row[0].Polygon.Bounds()).ToList(), project.Board.FinishedLength, project.Board.GeometryTolerance, false)) return null;
         plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Rearrange, Inputs = rowOutputs, Outputs = { "final-row-layout" }, Description = "Arrange completed row assemblies top-to-bottom.", Parameters = new() { ["solverGenerated"] = "true", ["componentAssembly"] = "true", ["positions"] = PositionText(rows.Select(row => new Point2D(0, row[0].Polygon.Bounds().Y))) } });
         plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GluePieces, Inputs = { "final-row-layout" }, Outputs = { "final-board" }, Description = "Glue row assemblies into the final panel.", Parameters = new() { ["solverGenerated"] = "true" } });
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Flatten, Inputs = { "final-board" }, Outputs = { "finished-board" }, Description = "Flatten and finish the row-assembled board.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance / 2.0 }, Parameters = new() { ["solverGenerated"] = "true" } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Flatten, Inputs = { "final-board" }, Outputs = { "finished-board" }, Description = "Flatten and finish the row-assembled board.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance }, Parameters = new() { ["solverGenerated"] = "true" } });
         return plan;
     }
 
@@ -110,7 +110,7 @@ internal sealed class RectangularRowColumnAssemblyStrategy : SolverStrategyBase
         if (!CoversLine(columns.Select(column => column[0].Polygon.Bounds()).ToList(), project.Board.FinishedWidth, project.Board.GeometryTolerance, true)) return null;
         plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Rearrange, Inputs = columnOutputs, Outputs = { "final-column-layout" }, Description = "Arrange completed column assemblies left-to-right.", Parameters = new() { ["solverGenerated"] = "true", ["componentAssembly"] = "true", ["positions"] = PositionText(columns.Select(column => new Point2D(column[0].Polygon.Bounds().X, 0))) } });
         plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GluePieces, Inputs = { "final-column-layout" }, Outputs = { "final-board" }, Description = "Glue column assemblies into the final panel.", Parameters = new() { ["solverGenerated"] = "true" } });
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Flatten, Inputs = { "final-board" }, Outputs = { "finished-board" }, Description = "Flatten and finish the column-assembled board.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance / 2.0 }, Parameters = new() { ["solverGenerated"] = "true" } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Flatten, Inputs = { "final-board" }, Outputs = { "finished-board" }, Description = "Flatten and finish the column-assembled board.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance }, Parameters = new() { ["solverGenerated"] = "true" } });
         return plan;
     }
 

@@ -44,6 +44,8 @@ public class SolverTests
         var solution = Assert.Single(run.Solutions);
         Assert.Equal("Rectangular row/column assembly", solution.StrategyName);
         Assert.Equal(VerificationStatus.VerifiedExact, solution.Verification.Status);
+        // 1.75" stock less the whole 0.125" flattening allowance.
+        Assert.Equal(1.625, new ForwardSimulator().Simulate(solution.Plan).Pieces.Single().Thickness);
     }
 
     [Fact]
@@ -58,6 +60,7 @@ public class SolverTests
 
         Assert.Equal("Convex polygon component assembly", solution.StrategyName);
         Assert.Equal(VerificationStatus.VerifiedExact, solution.Verification.Status);
+        Assert.Equal(1.625, new ForwardSimulator().Simulate(solution.Plan).Pieces.Single().Thickness);
     }
 
     [Fact]
@@ -98,6 +101,22 @@ public class SolverTests
         Assert.Contains("Maple" + Environment.NewLine + "  - 8 1\" x 1\" stick", material);
         Assert.Contains("Walnut" + Environment.NewLine + "  - 8 1\" x 1\" stick", material);
         Assert.Equal(2, plan.PartDefinitions.Count);
+    }
+
+    [Fact]
+    public void ManufacturingPlanMeasuresATallPartsBevelFromItsBlankWidth()
+    {
+        // Each triangle's blank is 2" wide along Y and 1" thick along X; the slanted edge crosses
+        // the whole width, so it leans 26.57 degrees from the width, as the same part turned wide.
+        var project = Board(1, 2,
+            new DesignRegion { SpeciesId = "maple", Polygon = new Polygon2D([new(0, 0), new(1, 0), new(0, 2)]) },
+            new DesignRegion { SpeciesId = "walnut", Polygon = new Polygon2D([new(1, 0), new(1, 2), new(0, 2)]) });
+
+        var plan = new ManufacturingPlanner().Plan(project);
+
+        var bevels = plan.PartDefinitions.SelectMany(d => d.Cuts).Where(c => c.CutKind != "square").ToList();
+        Assert.Equal(2, bevels.Count);
+        Assert.All(bevels, c => Assert.Equal((26.5651, 2.0, "table-saw-bevel"), (c.TableSawBladeTiltDegrees, c.RequiredBevelRun, c.CutKind)));
     }
 
     [Fact]
