@@ -246,6 +246,7 @@ public partial class MainWindow : Window
         if (_viewModel.RepeatPreviewRegions.Count == 0)
         {
             FitBoardToView();
+            RenderDesign();
             return;
         }
         FitBoundsToView(BoundsOf(_viewModel.RepeatPreviewRegions));
@@ -453,7 +454,7 @@ public partial class MainWindow : Window
         var p = e.GetPosition(DesignCanvas);
         var model = ToModel(p);
         _lastPointerModel = model;
-        if (_viewModel.CurrentTool == EditorTool.Polygon)
+        if (_viewModel.CurrentTool == EditorTool.Polygon && !_isPanning)
         {
             RenderDesign();
             return;

@@ -565,7 +565,9 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         // Distinct compares points exactly, so two vertices within tolerance of each other both
         // stay in the set.
         var points = edgePoints.Concat(corners).Distinct().ToList();
-        if (points.Count < 3) { Status = "Could not derive a non-overlapping remaining polygon."; return; }
+        // Vertices inside the board are not part of the polygon, so a region with one can leave
+        // the polygon covering part of it; that stops here as well.
+        if (points.Count < 3 || new PolygonTopologyService().IntersectionArea(new Polygon2D(OrderAroundCentroid(points)), existing.Polygon) > GeometryTolerance.Default.Area) { Status = "Could not derive a non-overlapping remaining polygon."; return; }
         PushUndo("Fill remaining board area");
         var region = _regionEditor.CreatePolygon(OrderAroundCentroid(points), ActiveSpeciesId(), "Remaining board area");
         Project.TargetDesign.Add(region); MarkTargetChanged(true); Status = "Remaining board area filled.";
@@ -584,13 +586,13 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             var diagnostics = new EndGrainSolver().SolveWithDiagnostics(Project);
             var mpmCandidate = BuildManufacturingPlannerCandidate();
             // The planner candidate is always placed first, so CandidateSolutions holds at least
-            // one entry after a successful run.
+            // one entry after a successful run; the diagnostics show when the solver found none.
             Project.CandidateSolutions = new[] { mpmCandidate }.Concat(diagnostics.Solutions).ToList();
             SyncCollections();
             // The batched planner result is preferred by its strategy name. The first solution is
             // used if that name is not found.
             SelectedSolution = Solutions.FirstOrDefault(s => string.Equals(s.StrategyName, "Batched manufacturing planner", StringComparison.OrdinalIgnoreCase)) ?? Solutions.FirstOrDefault();
-            if (Project.CandidateSolutions.Count == 0)
+            if (diagnostics.Solutions.Count == 0)
             {
                 Instructions = diagnostics.Diagnostics.ToDisplayText();
                 Status = $"Solver outcome: {diagnostics.Diagnostics.Outcome}. See Instructions for details.";
@@ -758,7 +760,9 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     {
         var dialog = new OpenFileDialog { Filter = "End Grain Designer Project (*.egboard)|*.egboard|JSON (*.json)|*.json", InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) };
         if (dialog.ShowDialog() != true) return;
-        var result = await _files.LoadAsync(dialog.FileName);
+        ProjectLoadResult result;
+        try { result = await _files.LoadAsync(dialog.FileName); }
+        catch (Exception ex) { Status = "Open failed: " + ex.Message; Log(ex); return; }
         // ResetDocumentState runs after the loaded project is assigned. It clears that project's
         // CandidateSolutions, so an opened file never brings solutions into the view.
         Project = result.Project; _currentPath = dialog.FileName; ResetDocumentState();
