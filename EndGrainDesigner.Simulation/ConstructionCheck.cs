@@ -29,7 +29,7 @@ internal sealed class ConstructionCheck
 
     /// <summary>
     /// Later checks overwrite earlier statuses, so when several rules hit the same aspect the last
-    /// one applied wins (ManualOnly set for a manual-mosaic plan replaces an earlier Failed).
+    /// one applied wins (ManualMosaicOnly set for a manual-mosaic plan replaces an earlier Fail).
     /// </summary>
     public static ConstructionCheck Evaluate(ConstructionPlan plan, IReadOnlyList<string> diagnostics, int targetRegionCount)
     {
@@ -53,12 +53,12 @@ internal sealed class ConstructionCheck
                                                     o.Type == OperationType.CreateSubassembly).ToList();
         // This flag is true when any operation carries solverGenerated=true, compared
         // case-insensitively; a missing key yields null and leaves it false.
-        var manualMosaic = plan.Operations.Any(o => string.Equals(o.Parameters.GetValueOrDefault("solverGenerated"), "true", StringComparison.OrdinalIgnoreCase));
-        // This flag is true when any operation carries manualMosaic=true; it drives the ManualOnly
-        // statuses below.
-        var segmentedMaterial = plan.Operations.Any(o => string.Equals(o.Parameters.GetValueOrDefault("manualMosaic"), "true", StringComparison.OrdinalIgnoreCase));
+        var solverGenerated = plan.Operations.Any(o => string.Equals(o.Parameters.GetValueOrDefault("solverGenerated"), "true", StringComparison.OrdinalIgnoreCase));
+        // This flag is true when any operation carries manualMosaic=true; it drives the
+        // ManualMosaicOnly statuses below.
+        var manualMosaic = plan.Operations.Any(o => string.Equals(o.Parameters.GetValueOrDefault("manualMosaic"), "true", StringComparison.OrdinalIgnoreCase));
         // Only a plan with neither operations nor starting pieces is treated as empty, and it
-        // becomes Inconclusive rather than Failed.
+        // becomes Incomplete rather than Fail.
         if (plan.Operations.Count == 0 && plan.StartingPieces.Count == 0)
         {
             result.ConstructionValidityStatus = VerificationAspectStatus.Incomplete;
@@ -66,14 +66,14 @@ internal sealed class ConstructionCheck
             result.PhysicalPlausibilityStatus = VerificationAspectStatus.Incomplete;
             result.Messages.Add("Construction plan is empty; final geometry comparison alone is not a verified woodworking process.");
         }
-        if (manualMosaic && cuts.Count == 0)
+        if (solverGenerated && cuts.Count == 0)
         {
             result.ConstructionValidityStatus = VerificationAspectStatus.Fail;
             result.Messages.Add("Automatic construction has no modeled cuts; final appearance alone is not a meaningful end-grain process.");
         }
         // Stock plus assembly with no cut means raw blanks went straight into the glue-up; that
         // breaks traceability in addition to the construction failure above.
-        if (manualMosaic && stock.Count > 0 && assemblies.Count > 0 && cuts.Count == 0)
+        if (solverGenerated && stock.Count > 0 && assemblies.Count > 0 && cuts.Count == 0)
         {
             result.MaterialTraceabilityStatus = VerificationAspectStatus.Fail;
             result.Messages.Add("Automatic solver attempted direct raw-stock-to-final-region glue-up.");
@@ -84,7 +84,7 @@ internal sealed class ConstructionCheck
         var polygonComponentStock = stock.All(o => string.Equals(o.Parameters.GetValueOrDefault("componentAssemblyKind"), "polygon", StringComparison.OrdinalIgnoreCase));
         // Example: with 12 target regions and 12 or more stock operations, none shared and not all
         // polygon components, each region had its own blank.
-        if (manualMosaic && targetRegionCount > 0 && stock.Count >= targetRegionCount && !sharedStock && !polygonComponentStock)
+        if (solverGenerated && targetRegionCount > 0 && stock.Count >= targetRegionCount && !sharedStock && !polygonComponentStock)
         {
             result.ConstructionValidityStatus = VerificationAspectStatus.Fail;
             result.MaterialTraceabilityStatus = VerificationAspectStatus.Fail;
@@ -93,13 +93,13 @@ internal sealed class ConstructionCheck
         // Labels that start with "R" and contain "C" match final cell names; the
         // ordinal-ignore-case comparison applies only to the StartsWith test, so Contains('C') is
         // case-sensitive.
-        if (manualMosaic && stock.Any(o => o.Parameters.GetValueOrDefault("label", "").StartsWith("R", StringComparison.OrdinalIgnoreCase) &&
+        if (solverGenerated && stock.Any(o => o.Parameters.GetValueOrDefault("label", "").StartsWith("R", StringComparison.OrdinalIgnoreCase) &&
                                           o.Parameters.GetValueOrDefault("label", "").Contains('C')))
         {
             result.PhysicalPlausibilityStatus = VerificationAspectStatus.Fail;
             result.Messages.Add("CreateStock operations are labeled like final target cells, indicating cell-sized stock fabrication instead of shared strip construction.");
         }
-        if (segmentedMaterial)
+        if (manualMosaic)
         {
             result.ConstructionValidityStatus = VerificationAspectStatus.ManualMosaicOnly;
             result.PhysicalPlausibilityStatus = VerificationAspectStatus.ManualMosaicOnly;
@@ -149,7 +149,7 @@ internal sealed class ConstructionCheck
         }
         // Raw pieces are exempt because lumber shows face or edge grain before it is cut and
         // turned.
-        if (plan.StartingPieces.Concat(plan.Operations.SelectMany(o => Array.Empty<MaterialPiece>())).Any(p => p.GrainExposure != GrainExposure.EndGrain && p.Kind != PieceKind.RawStock))
+        if (plan.StartingPieces.Any(p => p.GrainExposure != GrainExposure.EndGrain && p.Kind != PieceKind.RawStock))
         {
             result.GrainValidityStatus = VerificationAspectStatus.Fail;
             result.Messages.Add("A non-raw piece exposes something other than end grain.");

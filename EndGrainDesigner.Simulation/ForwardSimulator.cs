@@ -68,8 +68,8 @@ public sealed class ForwardSimulator
 
     private static void TransformInput(OperationRecord op, Dictionary<string, MaterialPiece> pieces, Func<DesignRegion, Rect2D, Polygon2D> transform, string label)
     {
-        // Transforms use only the first input. By default that input is consumed unless "consume"
-        // is exactly "true"-less. Any other value keeps both the original and the transformed
+        // Transforms use only the first input. By default that input is consumed; a "consume"
+        // value other than "true" keeps both the original and the transformed
         // copy. An output with the input's own id replaces it in place. A quarter turn swaps
         // Width and Length.
         if (!pieces.TryGetValue(op.Inputs.FirstOrDefault() ?? string.Empty, out var input)) throw new InvalidOperationException("Transform input missing.");
@@ -258,11 +258,11 @@ public sealed class ForwardSimulator
         var errors = regions.SelectMany(r => r.Polygon.Validate(tolerance)).ToList();
         if (errors.Count > 0) throw new InvalidOperationException(string.Join(" ", errors));
         var output = op.Outputs.FirstOrDefault() ?? Guid.NewGuid().ToString("n");
-        var bounds2 = regions.Select(r => r.Polygon.Bounds()).ToList();
+        var regionBounds = regions.Select(r => r.Polygon.Bounds()).ToList();
         pieces[output] = new MaterialPiece
         {
             Id = output, Label = op.Parameters.GetValueOrDefault("label", output), Kind = PieceKind.Assembly,
-            Width = bounds2.Max(b => b.Right) - bounds2.Min(b => b.X), Length = bounds2.Max(b => b.Bottom) - bounds2.Min(b => b.Y),
+            Width = regionBounds.Max(b => b.Right) - regionBounds.Min(b => b.X), Length = regionBounds.Max(b => b.Bottom) - regionBounds.Min(b => b.Y),
             Thickness = inputs.Min(p => p.Thickness), Regions = regions, SpeciesId = "assembly", GrainExposure = GrainExposure.FaceGrain,
             TransformationHistory = ["glue-strips"]
         };
@@ -492,8 +492,8 @@ public sealed class ForwardSimulator
             && result.KerfValidityStatus == VerificationAspectStatus.Pass
             && result.PhysicalPlausibilityStatus is VerificationAspectStatus.Pass or VerificationAspectStatus.Warning;
         // A geometric match is reported only when every construction aspect passes. Physical
-        // plausibility may also be Minor. If any other aspect fails, the status drops to
-        // OutOfTolerance even when the shapes match exactly.
+        // plausibility may also be Warning. If any other aspect fails, the status drops to
+        // Invalid even when the shapes match exactly.
         result.Status = result.GeometryMatchStatus is VerificationStatus.VerifiedExact or VerificationStatus.VerifiedWithinTolerance && constructionLegitimate
             ? result.GeometryMatchStatus
             : VerificationStatus.Invalid;

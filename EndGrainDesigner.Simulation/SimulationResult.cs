@@ -17,8 +17,8 @@ namespace EndGrainDesigner.Simulation
         public List<string> Diagnostics { get; set; } = new();
 
         /// <summary>
-        /// Verification starts as Pass, so a result that never runs verification still reports
-        /// passing; callers must set a failing status explicitly.
+        /// Verification starts as VerifiedExact, so a result that never runs verification still
+        /// reports passing; callers must set a failing status explicitly.
         /// </summary>
         public VerificationResult Verification { get; set; } = new()
         {
