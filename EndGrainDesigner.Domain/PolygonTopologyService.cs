@@ -185,13 +185,11 @@ public sealed class PolygonTopologyService
         // Overlap is measured on the dominant axis of the first edge. For edges at x 0..4 and 2..6
         // on y=0, min(4,6) − max(0,2) = 2.
         bool horizontal = Math.Abs(a1.X - a2.X) >= Math.Abs(a1.Y - a2.Y);
-        double Min(double a, double b) => Math.Min(a, b);
-        double Max(double a, double b) => Math.Max(a, b);
 
-        double aMin = Min(horizontal ? a1.X : a1.Y, horizontal ? a2.X : a2.Y);
-        double aMax = Max(horizontal ? a1.X : a1.Y, horizontal ? a2.X : a2.Y);
-        double bMin = Min(horizontal ? b1.X : b1.Y, horizontal ? b2.X : b2.Y);
-        double bMax = Max(horizontal ? b1.X : b1.Y, horizontal ? b2.X : b2.Y);
+        double aMin = Math.Min(horizontal ? a1.X : a1.Y, horizontal ? a2.X : a2.Y);
+        double aMax = Math.Max(horizontal ? a1.X : a1.Y, horizontal ? a2.X : a2.Y);
+        double bMin = Math.Min(horizontal ? b1.X : b1.Y, horizontal ? b2.X : b2.Y);
+        double bMax = Math.Max(horizontal ? b1.X : b1.Y, horizontal ? b2.X : b2.Y);
 
         return Math.Max(0, Math.Min(aMax, bMax) - Math.Max(aMin, bMin));
     }

@@ -75,8 +75,8 @@ public sealed class RepeatBlockService
                             SourcePieceId = source.Ancestry?.SourcePieceId ?? string.Empty,
                             MasterBlockRegionId = source.Id,
                             SourceRegionId = string.IsNullOrWhiteSpace(source.Ancestry?.SourceRegionId) ? source.Id : source.Ancestry!.SourceRegionId,
-                            BlockRow = DestinationRow(design, row, column),
-                            BlockColumn = DestinationColumn(design, row, column),
+                            BlockRow = destinationRow,
+                            BlockColumn = destinationColumn,
                             AppliedTransform = transform.Label,
                             Operations = (source.Ancestry?.Operations ?? new List<string>()).Concat(new[] { "repeat-block-preview" }).ToList()
                         }

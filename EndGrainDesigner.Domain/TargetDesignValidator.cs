@@ -41,7 +41,6 @@ public sealed class TargetDesignValidator
         for (var i = 0; i < project.TargetDesign.Count; i++)
         {
             var a = project.TargetDesign[i];
-            a.Polygon.Bounds();
             for (var j = i + 1; j < project.TargetDesign.Count; j++)
             {
                 var b = project.TargetDesign[j];
@@ -79,7 +78,4 @@ public sealed class TargetDesignValidator
         }
         return issues;
     }
-
-    private static bool BoundsOverlap(Rect2D a, Rect2D b, GeometryTolerance tolerance) =>
-        BoardEditor.BoundsOverlap(a, b, tolerance);
 }
