@@ -137,12 +137,12 @@ public sealed class EndGrainSolver
             // zero or less still lets the first strategy run.
             if (verified.Count >= project.SolverSettings.MaximumStoredCandidates) break;
         }
-        // Sorting relies on the VerificationStatus enum order, so Verified must be declared before
-        // VerifiedWithWaste for waste-free plans to rank first. Ties are broken by Complexity,
-        // which is the operation count plus waste area.
+        // Sorting relies on the VerificationStatus enum order, so VerifiedExact must be declared
+        // before VerifiedWithinTolerance for exact plans to rank first. Ties are broken by
+        // Complexity, which is the operation count plus waste area.
         var ordered = verified.OrderBy(c => c.Verification.Status).ThenBy(c => c.Complexity).ToList();
-        // SupportedStrategyFailed means at least one strategy produced a candidate and none
-        // verified. UnsupportedPatternFamily means every strategy returned null. The outcomes
+        // CandidatesFailedVerification means at least one strategy produced a candidate and none
+        // verified. UnsupportedPattern means every strategy returned null. The outcomes
         // SearchLimitReached and ProvenNoSolution are never set here.
         diag.Outcome = ordered.Count > 0 ? SolverOutcome.VerifiedSolutionsFound : diag.Attempts.Any(a => a.CandidatesGenerated > 0) ? SolverOutcome.CandidatesFailedVerification : SolverOutcome.UnsupportedPattern;
         if (diag.Outcome == SolverOutcome.UnsupportedPattern) diag.Suggestions.Add("This target may be physically constructible, but no implemented solver strategy currently handles its pattern class.");

@@ -673,12 +673,10 @@ public sealed class ManufacturingPlanner
             var vector = new Vector2D(end.X - start.X, end.Y - start.Y);
             var incoming = new Vector2D(start.X - previous.X, start.Y - previous.Y);
             var outgoing = new Vector2D(next.X - end.X, next.Y - end.Y);
-            var edgeDirection = new Vector2D(start.X - previous.X, start.Y - previous.Y).Length >= outgoing.Length
-                ? new Vector2D(start.X - previous.X, start.Y - previous.Y)
-                : outgoing;
+            var referenceEdge = incoming.Length >= outgoing.Length ? incoming : outgoing;
             double edgeAngle = NormalizeAngle(Math.Atan2(vector.Y, vector.X) * 180 / Math.PI);
-            double adjacentIncludedAngle = IncludedAngle(incoming, vector);
-            double adjacentIncludedAngle2 = IncludedAngle(vector, outgoing);
+            double incomingIncludedAngle = IncludedAngle(incoming, vector);
+            double outgoingIncludedAngle = IncludedAngle(vector, outgoing);
             // Folds the edge direction into 0..180 by absolute value. Example: 300 degrees becomes
             // -60, then 60.
             double absoluteRelativeAngle = Math.Abs(NormalizeSigned(edgeAngle));
@@ -689,7 +687,7 @@ public sealed class ManufacturingPlanner
             // taller than wide.
             if (bounds.Height > bounds.Width) physicalEdgeAngle = 90 - physicalEdgeAngle;
             bool axisAlignedCut = IsAxisAligned(edgeAngle);
-            double sawingProgressResidual = axisAlignedCut
+            double bladeBevelDegrees = axisAlignedCut
                 ? 0
                 : Math.Round(physicalEdgeAngle, 4);
             double fenceReferenceAngle = axisAlignedCut ? 0 : Math.Round(physicalEdgeAngle, 4);
@@ -710,11 +708,11 @@ public sealed class ManufacturingPlanner
                 CornerName(new Point2D(start.X - bounds.X, start.Y - bounds.Y), bounds.Width, bounds.Height, board.GeometryTolerance),
                 CornerName(new Point2D(end.X - bounds.X, end.Y - bounds.Y), bounds.Width, bounds.Height, board.GeometryTolerance),
                 vector.Length,
-                edgeDirection.Length,
+                referenceEdge.Length,
                 edgeAngle,
-                Math.Round(Math.Min(adjacentIncludedAngle, adjacentIncludedAngle2), 4),
+                Math.Round(Math.Min(incomingIncludedAngle, outgoingIncludedAngle), 4),
                 0,
-                sawingProgressResidual,
+                bladeBevelDegrees,
                 fenceReferenceAngle,
                 fenceLayout,
                 "left, away from the fence",

@@ -1,6 +1,6 @@
 namespace EndGrainDesigner.Solver;
 
-/// <summary>再利用候補の余り材。</summary>
+/// <summary>A leftover piece of stock that may be reused.</summary>
 public sealed record ManufacturingRemnant(
     string Id,
     string SourceStockId,

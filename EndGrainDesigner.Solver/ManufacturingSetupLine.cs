@@ -3,7 +3,7 @@ namespace EndGrainDesigner.Solver;
 using EndGrainDesigner.Domain;
 using EndGrainDesigner.Simulation;
 
-/// <summary>同一セットアップの部材グループ。</summary>
+/// <summary>Parts that share one saw setup.</summary>
 internal sealed record ManufacturingSetupLine(
     ManufacturingPartDefinition Definition,
     ManufacturingCutInfo Cut,

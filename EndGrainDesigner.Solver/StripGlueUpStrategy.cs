@@ -52,7 +52,7 @@ internal sealed class CheckerboardStrategy : SolverStrategyBase
         var boundsList = regions.Select(r => r.Polygon.Bounds()).ToList();
         // Width of a cell becomes the ripped strip width; both minimums equal every cell's size
         // once the uniform-size check below passes.
-        var stripHeight = boundsList.Min(b => b.Width);
+        var stripWidth = boundsList.Min(b => b.Width);
         var cellHeight = boundsList.Min(b => b.Height);
         var rowTops = boundsList.Select(b => Math.Round(b.Y, 4)).Distinct().OrderBy(v => v).ToList();
         var columnLefts = boundsList.Select(b => Math.Round(b.X, 4)).Distinct().OrderBy(v => v).ToList();
@@ -93,10 +93,10 @@ internal sealed class CheckerboardStrategy : SolverStrategyBase
             var offcutId = $"offcut-column-{column + 1}";
             // Each board is one strip plus a kerf wide and long enough for every row plus one kerf
             // per crosscut, e.g. 4 rows of 50 with 3 kerf gives 212.
-            plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.CreateStock, Outputs = [stockId], Description = $"Start with one long {species} board for column {column + 1}.", Dimensions = new() { ["x"] = 0, ["y"] = 0, ["width"] = stripHeight + project.Board.SawKerf, ["length"] = cellHeight * rowCount + project.Board.SawKerf * rowCount, ["thickness"] = project.Board.PreferredStockThickness }, Parameters = new() { ["species"] = species, ["label"] = $"{species} column {column + 1} board", ["solverGenerated"] = "true" } });
+            plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.CreateStock, Outputs = [stockId], Description = $"Start with one long {species} board for column {column + 1}.", Dimensions = new() { ["x"] = 0, ["y"] = 0, ["width"] = stripWidth + project.Board.SawKerf, ["length"] = cellHeight * rowCount + project.Board.SawKerf * rowCount, ["thickness"] = project.Board.PreferredStockThickness }, Parameters = new() { ["species"] = species, ["label"] = $"{species} column {column + 1} board", ["solverGenerated"] = "true" } });
             // The rip sits half a kerf past the strip edge so the blade's width falls on the
             // offcut, which is discarded.
-            plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.RipCut, Inputs = [stockId], Outputs = [stripId, offcutId], Description = $"Rip column {column + 1} {species} strip to {stripHeight:0.###} width.", Dimensions = new() { ["at"] = stripHeight + project.Board.SawKerf / 2, ["kerf"] = project.Board.SawKerf }, Parameters = new() { ["solverGenerated"] = "true", ["discardSecond"] = "true" } });
+            plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.RipCut, Inputs = [stockId], Outputs = [stripId, offcutId], Description = $"Rip column {column + 1} {species} strip to {stripWidth:0.###} width.", Dimensions = new() { ["at"] = stripWidth + project.Board.SawKerf / 2, ["kerf"] = project.Board.SawKerf }, Parameters = new() { ["solverGenerated"] = "true", ["discardSecond"] = "true" } });
             stripIds.Add(stripId);
         }
         plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GlueStrips, Inputs = stripIds, Outputs = ["first-glue-up-panel"], Description = $"First glue-up: glue column strips into a {columnCount}-strip panel.", Parameters = new() { ["solverGenerated"] = "true", ["stripOrder"] = string.Join(",", rowOrder) } });
@@ -115,7 +115,7 @@ internal sealed class CheckerboardStrategy : SolverStrategyBase
             sliceIds.Add(sliceId); remainingInput = remainingId;
         }
         // Slice order is always 1..rowCount; only the flip flag records reversed rows.
-        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Rearrange, Inputs = sliceIds, Outputs = ["rearranged-slices"], Description = "Rotate or flip alternating slices and arrange them in checkerboard order.", Dimensions = new() { ["cellHeight"] = cellHeight, ["panelWidth"] = stripHeight * columnCount }, Parameters = new() { ["solverGenerated"] = "true", ["gridRearrange"] = "true", ["flipOddRows"] = alternateRows ? "true" : "false", ["sliceOrder"] = string.Join(",", Enumerable.Range(1, rowCount).Select(i => $"slice-{i}")) } });
+        plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Rearrange, Inputs = sliceIds, Outputs = ["rearranged-slices"], Description = "Rotate or flip alternating slices and arrange them in checkerboard order.", Dimensions = new() { ["cellHeight"] = cellHeight, ["panelWidth"] = stripWidth * columnCount }, Parameters = new() { ["solverGenerated"] = "true", ["gridRearrange"] = "true", ["flipOddRows"] = alternateRows ? "true" : "false", ["sliceOrder"] = string.Join(",", Enumerable.Range(1, rowCount).Select(i => $"slice-{i}")) } });
         plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.GlueSlices, Inputs = ["rearranged-slices"], Outputs = ["final-board"], Description = "Second glue-up: glue crosscut slices into the final board blank.", Parameters = new() { ["solverGenerated"] = "true" } });
         plan.Operations.Add(new OperationRecord { Number = plan.Operations.Count + 1, Type = OperationType.Flatten, Inputs = ["final-board"], Outputs = ["finished-board"], Description = "Flatten and sand to final board thickness.", Dimensions = new() { ["loss"] = project.Board.FlatteningAllowance / 2 }, Parameters = new() { ["solverGenerated"] = "true" } });
         return plan;
