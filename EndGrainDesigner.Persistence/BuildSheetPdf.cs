@@ -184,14 +184,14 @@ internal sealed class PdfPage
         // zero-height design from dividing by zero.
         double scale = Math.Min(width / Math.Max(bounds.Width, .001), height / Math.Max(bounds.Height, .001));
         // ToDictionary throws if two species share an Id, ignoring case.
-        var colorBySpecies = species.ToDictionary(s => s.Id, s => s, StringComparer.OrdinalIgnoreCase);
+        var speciesById = species.ToDictionary(s => s.Id, s => s, StringComparer.OrdinalIgnoreCase);
         // The q/Q pair keeps the fill, stroke colour and line width set here from leaking into
         // later text.
         _content.Append("q\n1 1 1 rg\n");
         _content.Append(CultureInfo.InvariantCulture, $"{x:0.###} {y:0.###} {width:0.###} {height:0.###} re f\n");
         foreach (var region in regions)
         {
-            var color = colorBySpecies.TryGetValue(region.SpeciesId, out var s) ? s.DisplayColor : "#cccccc";
+            var color = speciesById.TryGetValue(region.SpeciesId, out var s) ? s.DisplayColor : "#cccccc";
             var rgb = Rgb(color);
             _content.Append(CultureInfo.InvariantCulture, $"{rgb.r:0.###} {rgb.g:0.###} {rgb.b:0.###} rg\n");
             _content.Append("0.08 0.08 0.08 RG\n0.5 w\n");
