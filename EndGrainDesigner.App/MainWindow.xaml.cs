@@ -257,15 +257,15 @@ public partial class MainWindow : Window
     /// Fits the bounds into the canvas with a 90-pixel allowance and a 52-pixel offset from the
     /// top-left. When the canvas has not been measured yet, it assumes 720 by 620.
     /// </summary>
-    private void FitBoundsToView(Rect2D board)
+    private void FitBoundsToView(Rect2D bounds)
     {
         var w = Math.Max(200, DesignCanvas.ActualWidth <= 0 ? 720 : DesignCanvas.ActualWidth);
         var h = Math.Max(200, DesignCanvas.ActualHeight <= 0 ? 620 : DesignCanvas.ActualHeight);
         // The scale is the smaller of the two axis fits, clamped to 12..120. For example, a 12 by
         // 8 board on an 810 by 650 canvas gives min(60, 70) = 60 pixels per unit.
-        _scale = Math.Clamp(Math.Min((w - 90) / board.Width, (h - 90) / board.Height), 12, 120);
-        _panX = 52 - board.X * _scale;
-        _panY = 52 - board.Y * _scale;
+        _scale = Math.Clamp(Math.Min((w - 90) / bounds.Width, (h - 90) / bounds.Height), 12, 120);
+        _panX = 52 - bounds.X * _scale;
+        _panY = 52 - bounds.Y * _scale;
     }
 
     /// <summary>
@@ -724,7 +724,7 @@ public partial class MainWindow : Window
         var bounds = _viewModel.SelectedRegion.Polygon.Bounds();
         // Hit testing is done in screen pixels with a 14-pixel radius, so handles are equally easy
         // to grab at any zoom.
-        return _handleHitTest.HitTest(bounds, new Point2D(screen.X, screen.Y), ToScreenPoint, 14);
+        return _handleHitTest.HitTest(bounds, new Point2D(screen.X, screen.Y), ToScreenPoint, HandleHitTestService.DefaultHitRadiusPixels);
     }
 
     private void UpdateCursor(Point screen)

@@ -329,7 +329,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         // A path such as ".egboard" has an empty file name, which would otherwise give a blank
         // title.
         if (string.IsNullOrWhiteSpace(baseName)) baseName = "Untitled";
-        return baseName + (isModified ? "*" : string.Empty) + " — End Grain Designer — Cedar Hollow Woodworks";
+        return baseName + (isModified ? "*" : string.Empty) + " — " + ProductWindowSuffix;
     }
     public string SelectedLabel { get => SelectedRegion?.Label ?? string.Empty; set { if (SelectedRegion != null && SelectedRegion.Label != value) { PushUndo("Edit region label"); SelectedRegion.Label = value; NotifyRegionEdited(); } } }
     public string SelectedNotes { get => SelectedRegion?.Notes ?? string.Empty; set { if (SelectedRegion != null && SelectedRegion.Notes != value) { PushUndo("Edit region notes"); SelectedRegion.Notes = value; NotifyRegionEdited(); } } }
@@ -584,10 +584,10 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             // solutions from the previous design in the project.
             Project.CandidateSolutions.Clear();
             var diagnostics = new EndGrainSolver().SolveWithDiagnostics(Project);
-            var mpmCandidate = BuildManufacturingPlannerCandidate();
+            var plannerCandidate = BuildManufacturingPlannerCandidate();
             // The planner candidate is always placed first, so CandidateSolutions holds at least
             // one entry after a successful run; the diagnostics show when the solver found none.
-            Project.CandidateSolutions = new[] { mpmCandidate }.Concat(diagnostics.Solutions).ToList();
+            Project.CandidateSolutions = new[] { plannerCandidate }.Concat(diagnostics.Solutions).ToList();
             SyncCollections();
             // The batched planner result is preferred by its strategy name. The first solution is
             // used if that name is not found.
@@ -627,7 +627,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     private CandidateSolution BuildManufacturingPlannerCandidate()
     {
         // These verification statuses are set to fixed values here, not computed. Physical
-        // plausibility alone is left as NotVerified, and RunSimulation overwrites all of them with
+        // plausibility alone is left as NotChecked, and RunSimulation overwrites all of them with
         // simulated results.
         var planner = new ManufacturingPlanner().Plan(Project);
         var verification = new VerificationResult
@@ -1240,8 +1240,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         {
             // New polygons and ancestry objects are created and the operations list is copied with
             // "fit-repeat-to-board" appended, so the unscaled input regions are left unchanged.
-            var scaled = new DesignRegion { Id = r.Id, SpeciesId = r.SpeciesId, Label = r.Label, Polygon = new Polygon2D(r.Polygon.Points.Select(p => new Point2D(p.X * sx, p.Y * sy)).ToArray()), ShapeRotationDegrees = r.ShapeRotationDegrees, GrainAngleDegrees = r.GrainAngleDegrees, Notes = r.Notes, Ancestry = r.Ancestry == null ? null : new RegionAncestry { SourcePieceId = r.Ancestry.SourcePieceId, SourceRegionId = r.Ancestry.SourceRegionId, MasterBlockRegionId = r.Ancestry.MasterBlockRegionId, BlockRow = r.Ancestry.BlockRow, BlockColumn = r.Ancestry.BlockColumn, AppliedTransform = r.Ancestry.AppliedTransform, Operations = r.Ancestry.Operations.Concat(new[] { "fit-repeat-to-board" }).ToList() } };
-            yield return scaled;
+            yield return new DesignRegion { Id = r.Id, SpeciesId = r.SpeciesId, Label = r.Label, Polygon = new Polygon2D(r.Polygon.Points.Select(p => new Point2D(p.X * sx, p.Y * sy)).ToArray()), ShapeRotationDegrees = r.ShapeRotationDegrees, GrainAngleDegrees = r.GrainAngleDegrees, Notes = r.Notes, Ancestry = r.Ancestry == null ? null : new RegionAncestry { SourcePieceId = r.Ancestry.SourcePieceId, SourceRegionId = r.Ancestry.SourceRegionId, MasterBlockRegionId = r.Ancestry.MasterBlockRegionId, BlockRow = r.Ancestry.BlockRow, BlockColumn = r.Ancestry.BlockColumn, AppliedTransform = r.Ancestry.AppliedTransform, Operations = r.Ancestry.Operations.Concat(new[] { "fit-repeat-to-board" }).ToList() } };
         }
     }
     /// <summary>
