@@ -541,8 +541,8 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     private void ScaleRegionsToBoard()
     {
         // Does nothing until a resize has recorded the previous board size.
-        if (!Project.ViewPreferences.TryGetValue("PreviousBoardWidth", out var ws) || !Project.ViewPreferences.TryGetValue("PreviousBoardLength", out var ls)) return;
-        if (double.TryParse(ws, out var ow) && double.TryParse(ls, out var ol)) { PushUndo("Scale regions to board"); _boardEditor.ScaleRegionsToBoard(Project, ow, ol); MarkTargetChanged(true); Status = "Existing regions scaled to the current board dimensions."; }
+        if (!Project.ViewPreferences.TryGetValue("PreviousBoardWidth", out var widthText) || !Project.ViewPreferences.TryGetValue("PreviousBoardLength", out var lengthText)) return;
+        if (double.TryParse(widthText, out var oldWidth) && double.TryParse(lengthText, out var oldLength)) { PushUndo("Scale regions to board"); _boardEditor.ScaleRegionsToBoard(Project, oldWidth, oldLength); MarkTargetChanged(true); Status = "Existing regions scaled to the current board dimensions."; }
     }
     private void CropOutsideBoard() { PushUndo("Delete fully outside regions"); var removed = _boardEditor.DeleteFullyOutsideBoard(Project); MarkTargetChanged(true); Status = removed == 0 ? "No fully outside regions were removed." : $"Deleted {removed} fully outside region(s)."; }
     private void ClipToBoard() { PushUndo("Clip to board"); var changed = _boardEditor.ClipRegionsToBoard(Project); MarkTargetChanged(true); Status = changed == 0 ? "No regions needed clipping." : $"Clipped or removed {changed} region(s) at the board boundary."; }
